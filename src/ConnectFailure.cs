@@ -1,13 +1,14 @@
 namespace VelleTia;
 
 // Why we could not get as far as the server answering.
-internal sealed class ConnectFailure : IOException
+internal sealed class ConnectFailure(NetStage stage, string host, int port, string reason, Exception? inner = null)
+    : IOException(reason, inner)
 {
     /// <summary>
     /// The stage reached before the connection gave up.
     /// </summary>
-    public NetStage Stage { get; }
-    public string Host { get; }
-    public int Port { get; }
-    public string Reason { get; }
+    public NetStage Stage { get; } = stage;
+    public string Host { get; } = host;
+    public int Port { get; } = port;
+    public string Reason { get; } = reason;
 }

@@ -218,7 +218,8 @@ static class DisplayDrivers
             }
             finally { Marshal.ReleaseComObject(factory); }
         }
-        catch (Exception e) when (e is COMException or DllNotFoundException or EntryPointNotFoundException or InvalidCastException)
+        catch (Exception e) when (e is COMException or DllNotFoundException or EntryPointNotFoundException or InvalidCastException
+            or MarshalDirectiveException)
         {
             // No DXGI: no list.
         }
@@ -281,7 +282,7 @@ static class DisplayDrivers
     {
         try
         {
-            using var key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\DirectX\UserGpuPreferences");
+            using var key = Registry.CurrentUser?.OpenSubKey(@"Software\Microsoft\DirectX\UserGpuPreferences");
             // Values are named by the full executable path; a missing key or a non-string value
             // means no preference.
             return key?.GetValue(exe) is string data ? ParseWindowsPreference(data) : WindowsPreferenceNone;

@@ -169,7 +169,7 @@ internal static class ReleaseFetch
             throw new NetworkFailure(downloadUrl == null
                     ? "The latest release has no release.json file."
                     : "GitHub's API named a download address that isn't this repository's release; it was not used.",
-                NetStage.Status, op, statusCode: HttpStatusCode.NotFound);
+                NetStage.Status, op, status: HttpStatusCode.NotFound);
 
         op.Log("the API names release.json at " + downloadUrl);
         return await GetTextAsync(downloadUrl, op, endpoints, timing.LaterAnswer, timing,

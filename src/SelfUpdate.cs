@@ -87,7 +87,7 @@ internal static class SelfUpdate
                 catch (OperationCanceledException) when (!cancel.IsCancellationRequested)
                 { throw new TimeoutException($"nothing arrived for {stall.TotalSeconds:N0} seconds"); }
                 catch (Exception error) when (error is IOException or HttpRequestException)
-                { throw NetClient.ReadFailure(error, operation, wantedToSave: false, stall: stall); }
+                { throw NetClient.ReadFailure(error, operation, stalled: false, stall: stall); }
                 if (n == 0) break;
                 received += n;
                 // Checked before hashing or writing, so an oversized answer never writes more than

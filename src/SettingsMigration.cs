@@ -50,6 +50,10 @@ internal static partial class SettingsMigration {
         }
     }
 
+    private static bool HasOldChoices(LauncherSettings s) =>
+        s.Display != null || s.Resolution != null || s.Fps != null || s.FpsList != null || s.Intro != null
+        || s.Prompts != null || s.AntiAliasing != null || s.GraphicsApi != null || s.HudRate != null;
+
     // Old values are cleared and the settings are marked as moved.
     public static LauncherSettings Retire(LauncherSettings s) => s with
     {

@@ -2,6 +2,8 @@ using System.Security.Cryptography;
 
 namespace VelleTia.Setup;
 
+internal enum GameVerdict { Ok, NotAGame, AnotherGame, AnotherRelease, DamagedDump }
+
 /// <summary>
 /// The outcome of one check: a verdict, a headline and detail for the player, the per-file size
 /// comparison, and the title id and version once default.xex could be read.

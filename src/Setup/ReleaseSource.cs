@@ -139,7 +139,7 @@ internal sealed class ReleaseSource
       // Any web address other than the built-in one is named, so the player can see that a
       // development option is in effect.
       string where = Endpoints.Web != "https://github.com" ? " (at " + Endpoints.Web + ", a development option)" : "";
-      string how = Route == ReleaseRoute.SecondTry ? " (second try)" : Route == ReleaseRoute.Api ? " (by GitHub's API)" : "";
+      string how = Route == ReleaseRoute.DirectRetry ? " (second try)" : Route == ReleaseRoute.Api ? " (by GitHub's API)" : "";
       return "GitHub: " + Repository + where + how;
     }
   }
@@ -312,6 +312,9 @@ internal sealed class ReleaseSource
       throw new SetupException($"Couldn't download {name}. " + failure.Plain, operation.Report(failure), failure);
     }
   }
+
+  /// <summary>Reads the release. Until "Wizard: find the latest release" there is no reading.</summary>
+  internal Task<ReleaseInfo> LoadAsync(CancellationToken ct, Action<string>? status) => throw new NotImplementedException();
 
   private ReleaseSource(string? localFolder, bool offline)
   {

@@ -1,5 +1,3 @@
-using VelleTia.Game;
-
 namespace VelleTia.Setup;
 
 /// <summary>

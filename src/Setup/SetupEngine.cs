@@ -973,7 +973,7 @@ sealed partial class SetupEngine
 
         if (release.ShaderPack is { } pack)
         {
-            var file = Path.Combine(layout.Repo, pack.Path.Replace('/', '\\'));
+            var file = Path.Combine(layout.Repo, pack.Path.Replace('/', Path.DirectorySeparatorChar));
             if (!await Verified.IsAsync(file, pack.Size, pack.Sha256, ct))
             {
                 throw new SetupException("The shader pack in the source isn't the one the release names; it was not used.", file);

@@ -1,5 +1,10 @@
 namespace VelleTia.Setup;
 
+/// <summary>The setup's steps; their names are kept in install.json.</summary>
+internal enum StepId { Game, Tools, Source, Translate, Build, Shaders }
+
+internal enum StepState { Waiting, Running, Done, Skipped, Failed, Cancelled }
+
 internal sealed record StepStatus(StepId Id,
                                   string Title,
                                   StepState State,
@@ -8,9 +13,9 @@ internal sealed record StepStatus(StepId Id,
                                   string Remaining)
 {
     /// <summary>
-    /// Only Completed and Failed count as finished, so a failed step is done too.
+    /// Only Done and Failed count as finished, so a failed step is done too.
     /// </summary>
-    public bool Finished => State is StepState.Completed or StepState.Failed;
+    public bool Finished => State is StepState.Done or StepState.Failed;
 }
 
 /// <summary>

@@ -617,7 +617,7 @@ internal static class UpdateEngine
                     $"{file.Replace('/', '_')}.{DateTime.Now:yyyyMMdd-HHmmss}");
                 Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
                 Retry.Io(() =>
-                    File.Copy(Path.Combine(layout.Repo, file.Replace('/', '\\')), copy, true));
+                    File.Copy(Path.Combine(layout.Repo, file.Replace('/', Path.DirectorySeparatorChar)), copy, true));
                 log($"{file} had changes: a copy is in {copy}");
             }
             await Proc.RunAsync("git",
@@ -676,7 +676,7 @@ internal static class UpdateEngine
                 })
                 if (File.Exists(candidate))
                     return ReleaseSource.DownloadAsync(candidate, destination, progress, ct,
-                        isLocal: true, needsHtmlCheck: false);
+                        allowLocalFile: true, allowPlainHttp: false);
         }
 
         // Only a local release folder may skip this check; a remote download must be https.
@@ -684,7 +684,7 @@ internal static class UpdateEngine
             throw new SetupException("The release names a download that isn't https; it was not used.",
                 tool.Url, null);
         return ReleaseSource.DownloadAsync(tool.Url, destination, progress, ct,
-            isLocal: false, needsHtmlCheck: false);
+            allowLocalFile: false, allowPlainHttp: false);
     }
 
     #endregion
