@@ -51,9 +51,15 @@ internal sealed class ProgramRun : IDisposable
     /// <summary>Types one command and returns the screen that answers it.</summary>
     public string Send(string command)
     {
+        Type(command);
+        return Screen = NextScreen(TimeSpan.FromMinutes(6));
+    }
+
+    /// <summary>Types one command that gets no screen back, such as quit.</summary>
+    public void Type(string command)
+    {
         process.StandardInput.WriteLine(command);
         process.StandardInput.Flush();
-        return Screen = NextScreen(TimeSpan.FromMinutes(6));
     }
 
     /// <summary>Waits until the screen shows <paramref name="text"/>; fails when it doesn't within five minutes.</summary>
