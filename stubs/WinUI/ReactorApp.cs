@@ -30,6 +30,14 @@ public sealed class ReactorWindow
     public TaskbarProgress? Progress { get; } = new();
     public event EventHandler<WindowClosingEventArgs>? Closing;
     internal void RaiseClosing(WindowClosingEventArgs e) => Closing?.Invoke(this, e);
+
+    /// <summary>A capture of the window: this host has no pixels, so it is the text screen as it is drawn now.</summary>
+    public Task<string> CaptureAsync()
+    {
+        var screen = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        Host.Post(() => screen.SetResult(Host.Capture()));
+        return screen.Task;
+    }
 }
 
 public sealed class WindowClosingEventArgs : EventArgs

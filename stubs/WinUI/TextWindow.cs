@@ -91,6 +91,8 @@ internal static partial class Host
         }
     }
 
+    internal static string Capture() => Screen([]);
+
     static string Screen(IReadOnlyList<string> clipboard)
     {
         var screen = new StringBuilder($"# {window.Title}  (taskbar: {window.Progress!.Describe()})\n");
