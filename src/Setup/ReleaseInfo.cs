@@ -15,7 +15,12 @@ internal sealed record ReleaseInfo(string Tag, string Commit, ReleaseGame Game, 
     /// <summary>The tools the setup unpacks into the install's tools folder.</summary>
     public static IEnumerable<string> RequiredTools { get; } = ["mingit"];
 
-    private static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web);
+    /// <summary>A part the records require that is missing or null makes the text no release.json.</summary>
+    private static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web)
+    {
+        RespectNullableAnnotations = true,
+        RespectRequiredConstructorParameters = true,
+    };
 
     /// <summary>Reads release.json's text; throws JsonException when it isn't one.</summary>
     public static ReleaseInfo Parse(string json) =>

@@ -1,3 +1,5 @@
+using System.Text.Json;
+
 namespace VelleTia.Setup;
 
 /// <summary>
@@ -313,8 +315,58 @@ internal sealed class ReleaseSource
     }
   }
 
-  /// <summary>Reads the release. Until "Wizard: find the latest release" there is no reading.</summary>
-  internal Task<ReleaseInfo> LoadAsync(CancellationToken ct, Action<string>? status) => throw new NotImplementedException();
+  /// <summary>
+  /// Reads the release: the local folder's release.json, or release.json from GitHub over <see cref="Endpoints"/>
+  /// (the direct road, its second try, then GitHub's API), telling each step through <paramref name="status"/>.
+  /// Every failure is a SetupException; a network one carries the operation's report as its Detail.
+  /// <paramref name="timing"/> bounds the web's waits, and names the client to use (null for the defaults).
+  /// </summary>
+  internal async Task<ReleaseInfo> LoadAsync(CancellationToken ct, Action<string>? status, ReleaseFetch.Timing? timing = null)
+  {
+    string text;
+    if (LocalFolder != null)
+    {
+      string file = Path.Combine(LocalFolder, "release.json");
+      try
+      {
+        text = await File.ReadAllTextAsync(file, ct);
+      }
+      catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+      {
+        throw new SetupException(File.Exists(file) ? "release.json in " + LocalFolder + " can't be read." : "There is no release.json in " + LocalFolder + ".", ex.Message, ex);
+      }
+    }
+    else
+    {
+      NetOperation operation = new("look up the latest release");
+      LastOperation = operation;
+      try
+      {
+        (text, ReleaseRoute route) = await ReleaseFetch.FetchAsync(Endpoints, operation, status, ct, timing);
+        Route = route;
+      }
+      catch (NetworkFailure failure)
+      {
+        throw new SetupException(failure.Plain, operation.Report(failure), failure);
+      }
+    }
+
+    try
+    {
+      Release = ReleaseInfo.Parse(text);
+    }
+    catch (JsonException ex)
+    {
+      throw new SetupException("The release.json " + (LocalFolder != null ? "in " + LocalFolder : "from GitHub") + " isn't one the setup can read.", ex.Message, ex);
+    }
+
+    if (LocalFolder == null)
+    {
+      GitUrl = Endpoints.Web + "/" + Repository + ".git";
+    }
+
+    return Release;
+  }
 
   private ReleaseSource(string? localFolder, bool offline)
   {
