@@ -1,52 +1,33 @@
 namespace VelleTia.Setup;
 
-// Until "Wizard: run the setup": the declarations their callers need.
+/// <summary>
+/// The install folder held by one setup, update or build at a time: install.lock in the root, open with no sharing
+/// for as long as this lives. A second holder, in another process or in this one, is refused.
+/// </summary>
 internal sealed class InstallLock : IDisposable
 {
-    public static InstallLock Acquire(string installRoot) => throw new NotImplementedException();
-    public void Dispose() => throw new NotImplementedException();
-}
+    private readonly FileStream file;
 
-internal static class ChildJob
-{
-    public static bool Enabled { get; set; }
-}
+    private InstallLock(FileStream file) => this.file = file;
 
-internal static class ChildProcess
-{
-    public static Task<int> RunAsync(string exe, string[] args, string? workingDirectory, string? pathDirectory, Action<string> onLine, CancellationToken ct) => throw new NotImplementedException();
-}
+    /// <summary>Holds <paramref name="installRoot"/>; throws SetupException when something else holds it.</summary>
+    public static InstallLock Acquire(string installRoot)
+    {
+        Directory.CreateDirectory(installRoot);
+        var path = Path.Combine(installRoot, "install.lock");
+        try
+        {
+            // The file stays when it is let go: deleting it would let a third holder lock a new file while a
+            // second one still waits on the old.
+            return new InstallLock(new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None));
+        }
+        catch (IOException e) when (e is not (DirectoryNotFoundException or PathTooLongException))
+        {
+            throw new SetupException(
+                $"Another setup, update or build is working in {installRoot} right now. Wait until it has finished (or close it), then try again.",
+                path + ": " + e.Message, e);
+        }
+    }
 
-internal static class Verified
-{
-    public static Task FetchAsync(string what, string file, long size, string sha256, Func<string, IProgress<long>, CancellationToken, Task> fetch, IProgress<long> progress, Action<string> log, CancellationToken ct) => throw new NotImplementedException();
-    public static bool Is(string path, long size, string sha256) => throw new NotImplementedException();
-    public static Task<bool> IsAsync(string path, long size, string sha256, CancellationToken ct) => throw new NotImplementedException();
-}
-
-internal static class ToolInstaller
-{
-    public static string? FolderOf(string toolsDir, string name) => throw new NotImplementedException();
-    public static bool IsInstalled(string toolsDir, string name, string sha256) => throw new NotImplementedException();
-    public static Task<string> InstallAsync(string toolsDir, string name, string version, string archivePath, string sha256, Action<string> log, IProgress<(int Done, int Total)> progress, CancellationToken ct, bool activate = true) => throw new NotImplementedException();
-    public static void RemoveStaged(string toolsDir) => throw new NotImplementedException();
-    public static bool IsPlainName(string name) => throw new NotImplementedException();
-    public static bool IsStaged(string toolsDir, string folder, string sha256) => throw new NotImplementedException();
-    public static bool IsUnpacked(string toolsDir, string folder, string sha256) => throw new NotImplementedException();
-    public static void Activate(string toolsDir, string name, string folder, string sha256) => throw new NotImplementedException();
-    public static void RestoreAside(string toolsDir) => throw new NotImplementedException();
-    public static List<string> Superseded(string toolsDir) => throw new NotImplementedException();
-}
-
-internal static class InstallChannel
-{
-    public static void SavePointer(InstallRecord record, string exeDirectory) => throw new NotImplementedException();
-    public static string Read(string? installRoot) => throw new NotImplementedException();
-    public static void Write(string? installRoot, string exeDirectory, string channel) => throw new NotImplementedException();
-}
-
-sealed partial class SetupEngine
-{
-    void Save() => throw new NotImplementedException();
-    void UnmarkDone(params string[] steps) => throw new NotImplementedException();
+    public void Dispose() => file.Dispose();
 }
