@@ -1,3 +1,4 @@
+// Stand-in for GitHub (see StandIn.cs): it writes and serves the game's releases, repository and disc images.
 using System.Buffers.Binary;
 using System.Text;
 

@@ -1,3 +1,4 @@
+// Stand-in for GitHub (see StandIn.cs): it writes and serves the game's releases, repository and disc images.
 using System.Diagnostics;
 using System.IO.Compression;
 using System.Net;
@@ -127,7 +128,12 @@ public static class StandIn
             ? JsonSerializer.Deserialize<State>(File.ReadAllText(StateFile(dir)), Json)!
             : throw new InvalidOperationException(dir + " holds no stand-in release: write it first.");
 
-        public void Save(string dir) => File.WriteAllText(StateFile(dir), JsonSerializer.Serialize(this, Json));
+        /// <summary>Written aside and moved into place, so a server reading it meanwhile never sees half of it.</summary>
+        public void Save(string dir)
+        {
+            File.WriteAllText(StateFile(dir) + ".new", JsonSerializer.Serialize(this, Json));
+            File.Move(StateFile(dir) + ".new", StateFile(dir), true);
+        }
 
         [System.Text.Json.Serialization.JsonIgnore]
         public string Web => "http://127.0.0.1:" + WebPort;

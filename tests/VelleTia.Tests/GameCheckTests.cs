@@ -48,19 +48,13 @@ public sealed class GameCheckTests(StandInRelease standIn) : IClassFixture<Stand
         var text = Assert.Throws<NotAnXboxDiscException>(() => XboxDiscImage.Open(Path.Combine(standIn.Dir, "variants", "not-a-disc.iso")));
         Assert.Contains("MICROSOFT*XBOX*MEDIA", text.Message);
 
-        int entriesOf(string name)
-        {
-            using var image = XboxDiscImage.Open(Path.Combine(standIn.Dir, name));
-            return image.Entries.Count();
-        }
-
         // An image cut short still lists its files, and the one past its end can't be read.
         using var temp = new TempFolder();
         var cut = Path.Combine(temp.Path, "cut.iso");
         File.Copy(Path.Combine(standIn.Dir, "game.iso"), cut);
         using (var file = File.OpenWrite(cut)) file.SetLength(file.Length - 4096);
         using var cutImage = XboxDiscImage.Open(cut);
-        Assert.Equal(entriesOf("game.iso"), cutImage.Entries.Count());
+        Assert.Equal(dump.Count + 1, cutImage.Entries.Count());
         Assert.Contains("cut short", Assert.Throws<NotAnXboxDiscException>(() => cutImage.OpenFile(cutImage.Entries.MaxBy(e => e.Offset)!)).Message);
     }
 
