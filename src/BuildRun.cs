@@ -1,3 +1,6 @@
+using System.ComponentModel;
+using System.Diagnostics;
+
 namespace VelleTia;
 
 internal enum BuildKind { Build, ResetSdk, Update }
@@ -5,21 +8,121 @@ internal enum BuildKind { Build, ResetSdk, Update }
 /// <summary>What an install's build runs with: its folders, the build script's arguments, its MinGit, and whether it is an update.</summary>
 internal sealed record BuildRunOptions(string LauncherDir, string LogsDir, string[] Arguments, string? GitDir, bool IsUpdate);
 
-// Until "Build the game": the declaration its callers need.
+/// <summary>
+/// One run of the repository's launcher/build-game.ps1 in Windows PowerShell, in the launcher folder with MinGit first
+/// on its PATH. Each line it prints goes to the caller and to its own log file in the logs folder.
+/// </summary>
 internal sealed class BuildRun
 {
-    public BuildRun(BuildKind kind, Action<string> onLine, BuildRunOptions? options) => throw new NotImplementedException();
-    public DateTime StartedUtc => throw new NotImplementedException();
-    public Task<int> Completion => throw new NotImplementedException();
-    public bool StopRequested => throw new NotImplementedException();
-    public bool IsUpdate => throw new NotImplementedException();
-    public string LogFile => throw new NotImplementedException();
-    public void Stop() => throw new NotImplementedException();
+    private readonly Process process;
+    private readonly StreamWriter log;
+    private readonly Action<string> onLine;
+
+    /// <summary>Starts the script; throws IOException, UnauthorizedAccessException or Win32Exception when it can't.</summary>
+    public BuildRun(BuildKind kind, Action<string> onLine, BuildRunOptions? options)
+    {
+        this.onLine = onLine;
+        IsUpdate = kind == BuildKind.Update || options?.IsUpdate == true;
+        var launcherDir = options?.LauncherDir ?? Paths.LauncherDir;
+        var logsDir = options?.LogsDir ?? Paths.LogsDir;
+        var info = new ProcessStartInfo(WindowsPowerShell.Locate(out var note))
+        {
+            UseShellExecute = false,
+            WorkingDirectory = launcherDir,
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        foreach (var arg in new[] { "-NoProfile", "-ExecutionPolicy", "Bypass", "-File", Path.Combine(launcherDir, "build-game.ps1") })
+            info.ArgumentList.Add(arg);
+        foreach (var arg in options?.Arguments ?? [])
+            info.ArgumentList.Add(arg);
+        if (kind == BuildKind.ResetSdk) info.ArgumentList.Add("-ResetSdk");
+        if (kind == BuildKind.Update) info.ArgumentList.Add("-Update");
+        if (options is null) Paths.AddGitDir(info);
+        else if (options.GitDir is { } git) info.Environment["PATH"] = git + Path.PathSeparator + info.Environment["PATH"];
+
+        Directory.CreateDirectory(logsDir);
+        LogFile = Path.Combine(logsDir, $"build-{DateTime.Now:yyyyMMdd-HHmmss}.log");
+        log = new StreamWriter(LogFile, append: true) { AutoFlush = true };
+        log.WriteLine("> " + info.FileName + " " + string.Join(' ', info.ArgumentList));
+        if (note is not null) Line(note);
+
+        process = new Process { StartInfo = info };
+        process.OutputDataReceived += (_, e) => { if (e.Data is not null) Line(e.Data); };
+        process.ErrorDataReceived += (_, e) => { if (e.Data is not null) Line(e.Data); };
+        StartedUtc = DateTime.UtcNow;
+        try { process.Start(); }
+        catch (Exception ex) when (ex is Win32Exception or IOException or UnauthorizedAccessException)
+        {
+            log.WriteLine("couldn't start: " + ex.Message);
+            log.Dispose();
+            throw;
+        }
+        // The script asks nothing: an input that is closed at once can't hold it up.
+        process.StandardInput.Close();
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        Completion = Finish();
+    }
+
+    public DateTime StartedUtc { get; }
+
+    /// <summary>The script's exit code, once it and its output have ended.</summary>
+    public Task<int> Completion { get; }
+
+    public bool StopRequested { get; private set; }
+
+    /// <summary>An update's build: the kind asked for one, or the options come from an update.</summary>
+    public bool IsUpdate { get; }
+
+    public string LogFile { get; }
+
+    /// <summary>Ends the script and everything it started.</summary>
+    public void Stop()
+    {
+        StopRequested = true;
+        try { process.Kill(entireProcessTree: true); }
+        catch (InvalidOperationException) { } // it has ended already
+        catch (Win32Exception) { }
+    }
+
+    private void Line(string line)
+    {
+        lock (log)
+        {
+            try { log.WriteLine(line); }
+            catch (Exception e) when (e is IOException or ObjectDisposedException) { }
+        }
+        onLine(line);
+    }
+
+    private async Task<int> Finish()
+    {
+        await process.WaitForExitAsync();
+        var code = process.ExitCode;
+        lock (log)
+        {
+            log.WriteLine((StopRequested ? "stopped, exit code " : "exit code ") + code);
+            log.Dispose();
+        }
+        return code;
+    }
 }
 
-// Until "Build the game".
+/// <summary>Windows' application control (Smart App Control, or an App Control for Business policy) refusing to start a program.</summary>
 internal static class AppControl
 {
-    public static bool IsBlock(Exception e) => throw new NotImplementedException();
-    public static string Message(string action) => throw new NotImplementedException();
+    // ERROR_INVALID_IMAGE_HASH, ERROR_ACCESS_DISABLED_BY_POLICY, ERROR_SYSTEM_INTEGRITY_POLICY_VIOLATION, and the
+    // ERROR_SYSTEM_INTEGRITY_REPUTATION_* codes Smart App Control answers with (malicious to explicit deny).
+    private static readonly int[] BlockCodes = [577, 1260, 4551, 4580, 4581, 4582, 4583, 4584, 4585, 4586];
+
+    public static bool IsBlock(Exception e) => e is Win32Exception w && BlockCodes.Contains(w.NativeErrorCode);
+
+    /// <summary>What the player reads when the game was refused, ending with the button to press once it's allowed.</summary>
+    public static string Message(string action) =>
+        "Windows' application control (Smart App Control, or a policy on this PC) didn't let the game start. The game is built on " +
+        "this PC, so it has no signature Windows knows. Turn Smart App Control off under Windows Security > App & browser " +
+        "control > Smart App Control settings (it can't be turned on again without resetting Windows), or ask whoever manages " +
+        "this PC to allow the game's folder. Then press " + action + ".";
 }

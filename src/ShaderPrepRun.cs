@@ -1,3 +1,8 @@
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Globalization;
+using System.Security.Cryptography;
+
 namespace VelleTia;
 
 internal enum PrepareKind { Manual, AfterBuild, BeforePlay }
@@ -5,29 +10,159 @@ internal enum PrepareKind { Manual, AfterBuild, BeforePlay }
 /// <summary>Whether a start needs shader work (the reason, or null) and how long telling took.</summary>
 internal sealed record PrepareCheck(string? Reason, long Milliseconds);
 
-// Until "Shaders and Play": the declarations their callers need.
-internal sealed class ShaderPrepProgress
+/// <summary>How far the shader pass is: its step, and how many of how many (a total of 0: no count).</summary>
+internal sealed record ShaderPrepProgress(string Step, long Done, long Total)
 {
-    public double? Percent => throw new NotImplementedException();
-    public string Describe() => throw new NotImplementedException();
+    public double? Percent => Total > 0 ? 100d * Done / Total : null;
+
+    public string Describe() => Total > 0 ? $"{Step}: {Done:N0} of {Total:N0}" : Step;
 }
 
+/// <summary>
+/// The shader pass: a run of the game itself with the launcher's arguments plus <c>--prepare_shaders</c>
+/// (and <c>--retry_shader_pack</c> when the player asked for it, which adds a pack the game had given up on). The
+/// game adds the shader pack to its storage, compiles the pipelines, writes the stamp <see cref="ShaderStamp"/>
+/// reads, and says how it goes in lines of its output:
+/// <c>prep progress DONE TOTAL STEP</c>, <c>prep pipelines N</c>, <c>prep import-disabled</c>, <c>prep error TEXT</c>.
+/// It exits with <see cref="Prepared"/>, <see cref="Failed"/> (for good: the same pack fails again) or
+/// <see cref="Unfinished"/> (the next start may get through). Its whole output goes to its own log in the logs folder.
+/// </summary>
 internal sealed class ShaderPrepRun
 {
-    public ShaderPrepRun(string gameExe, string arguments, Action<ShaderPrepProgress> progress, string logsDir, string? reason, bool manual) => throw new NotImplementedException();
-    public static string PackFile(string repo) => throw new NotImplementedException();
-    public static string Describe(int code, string? errorMessage) => throw new NotImplementedException();
-    public static bool IsTransient(int code) => throw new NotImplementedException();
-    public Task<int> Completion => throw new NotImplementedException();
-    public bool StopRequested => throw new NotImplementedException();
-    public string? Reason => throw new NotImplementedException();
-    public string? ErrorMessage => throw new NotImplementedException();
-    public long PipelinesCreated => throw new NotImplementedException();
-    public bool ImportDisabled => throw new NotImplementedException();
-    public void Stop() => throw new NotImplementedException();
+    public const int Prepared = 0, Failed = 1, Unfinished = 2;
+    private const string Said = "prep ";
+
+    private readonly Process process;
+    private readonly StreamWriter log;
+    private readonly Action<ShaderPrepProgress> progress;
+
+    /// <summary>Starts the pass; throws Win32Exception or IOException when the game can't start.</summary>
+    public ShaderPrepRun(string gameExe, string arguments, Action<ShaderPrepProgress> progress, string logsDir, string? reason, bool manual)
+    {
+        this.progress = progress;
+        Reason = reason;
+        var info = new ProcessStartInfo(gameExe, (arguments + " --prepare_shaders" + (manual ? " --retry_shader_pack" : "")).Trim())
+        {
+            UseShellExecute = false,
+            WorkingDirectory = Path.GetDirectoryName(gameExe),
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        Directory.CreateDirectory(logsDir);
+        log = new StreamWriter(Path.Combine(logsDir, $"shaders-{DateTime.Now:yyyyMMdd-HHmmss}.log"), append: true) { AutoFlush = true };
+        log.WriteLine("> " + gameExe + " " + info.Arguments);
+        log.WriteLine("why: " + (reason ?? (manual ? "asked for" : "after the build")));
+        process = new Process { StartInfo = info };
+        process.OutputDataReceived += (_, e) => { if (e.Data is not null) Line(e.Data); };
+        process.ErrorDataReceived += (_, e) => { if (e.Data is not null) Line(e.Data); };
+        try { process.Start(); }
+        catch (Exception ex) when (ex is Win32Exception or IOException)
+        {
+            log.WriteLine("couldn't start: " + ex.Message);
+            log.Dispose();
+            throw;
+        }
+        process.StandardInput.Close();
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        Completion = Finish();
+    }
+
+    /// <summary>The shader pack the game adds unless a setting names another one.</summary>
+    public static string PackFile(string repo) => Path.Combine(repo, "shaderpack", "545407F8.shaderpack");
+
+    /// <summary>What came of a pass, as a phrase: Describe(0, null) is the headline of one that prepared them.</summary>
+    public static string Describe(int code, string? errorMessage) => code switch
+    {
+        Prepared => "Shaders are prepared",
+        _ when errorMessage is not null => errorMessage,
+        Failed => "the game couldn't prepare them with this shader pack",
+        Unfinished => "the game couldn't finish preparing them this time",
+        _ => "the game stopped with code " + (code < 0 ? "0x" + code.ToString("X8", CultureInfo.InvariantCulture) : code.ToString(CultureInfo.InvariantCulture)),
+    };
+
+    /// <summary>A result the next start may not get again, so the same pack is tried again.</summary>
+    public static bool IsTransient(int code) => code == Unfinished;
+
+    /// <summary>The game's exit code, once it and its output have ended.</summary>
+    public Task<int> Completion { get; }
+
+    public bool StopRequested { get; private set; }
+
+    /// <summary>Why the pass runs (ShaderStamp.Check's reason), or null after a build and when asked for.</summary>
+    public string? Reason { get; }
+
+    /// <summary>The last error the game gave.</summary>
+    public string? ErrorMessage { get; private set; }
+
+    public long PipelinesCreated { get; private set; }
+
+    /// <summary>The game left the shader pack out: adding it stopped the game's start twice.</summary>
+    public bool ImportDisabled { get; private set; }
+
+    /// <summary>Ends the game; an import it was in the middle of is done again at the next start.</summary>
+    public void Stop()
+    {
+        StopRequested = true;
+        try { process.Kill(entireProcessTree: true); }
+        catch (InvalidOperationException) { } // it has ended already
+        catch (Win32Exception) { }
+    }
+
+    private void Line(string line)
+    {
+        lock (log)
+        {
+            try { log.WriteLine(line); }
+            catch (Exception e) when (e is IOException or ObjectDisposedException) { }
+        }
+        if (!line.StartsWith(Said, StringComparison.Ordinal)) return;
+        var words = line[Said.Length..].Split(' ', 4);
+        switch (words[0])
+        {
+            case "progress" when words.Length == 4 && long.TryParse(words[1], CultureInfo.InvariantCulture, out var done)
+                && long.TryParse(words[2], CultureInfo.InvariantCulture, out var total):
+                progress(new ShaderPrepProgress(words[3], done, total));
+                break;
+            case "pipelines" when words.Length > 1 && long.TryParse(words[1], CultureInfo.InvariantCulture, out var count):
+                PipelinesCreated = count;
+                break;
+            case "import-disabled":
+                ImportDisabled = true;
+                break;
+            case "error" when words.Length > 1:
+                ErrorMessage = line[(Said.Length + "error ".Length)..].Trim();
+                break;
+        }
+    }
+
+    private async Task<int> Finish()
+    {
+        await process.WaitForExitAsync();
+        var code = process.ExitCode;
+        lock (log)
+        {
+            log.WriteLine((StopRequested ? "stopped, exit code " : "exit code ") + code);
+            log.Dispose();
+        }
+        return code;
+    }
 }
 
 internal static partial class ShaderStamp
 {
-    public static string? PackHash(string packFile) => throw new NotImplementedException();
+    /// <summary>The pack's SHA-256 in lowercase hex, as the game records it in the stamp's "pack"; null when it can't be read.</summary>
+    public static string? PackHash(string packFile)
+    {
+        try
+        {
+            using var stream = new FileStream(packFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+            return Convert.ToHexStringLower(SHA256.HashData(stream));
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
+        {
+            return null;
+        }
+    }
 }
