@@ -31,8 +31,9 @@ var cwd = Environment.CurrentDirectory;
 var backend = settings.Value("welmelix_gpu_backend");
 var scale = settings.Value("resolution_scale");
 
+// Documents is made when it isn't there (Windows always has one; the launcher finds the storage only in one that exists).
 var root = settings.Path("cache_root") ?? Path.Combine(settings.Path("user_data_root")
-    ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "welmelix"), "cache");
+    ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create), "welmelix"), "cache");
 var packSetting = settings.Value("welmelix_shader_pack");
 var pack = string.IsNullOrEmpty(packSetting)
     ? Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "shaderpack", Title + ".shaderpack"))
@@ -183,10 +184,22 @@ namespace StandIn.Game
         [DllImport("libc", SetLastError = true)]
         private static extern int prctl(int option, byte[] name, nint arg3, nint arg4, nint arg5);
 
-        /// <summary>On Windows the game's process is named after welmelix.exe; here the process names itself so.</summary>
+        /// <summary>
+        /// On Windows the game's process is named after welmelix.exe without the extension; here the process names itself
+        /// so. .NET's Process takes the name of argv[0]'s file when it starts with the kernel's name, so the ".exe" at the
+        /// end of argv[0] is blanked in place too (through /proc/self/mem, from where /proc/self/stat says argv starts).
+        /// </summary>
         public static void NameSelf(string name)
         {
-            if (OperatingSystem.IsLinux()) prctl(PR_SET_NAME, [.. System.Text.Encoding.ASCII.GetBytes(name), 0], 0, 0, 0);
+            if (!OperatingSystem.IsLinux()) return;
+            prctl(PR_SET_NAME, [.. System.Text.Encoding.ASCII.GetBytes(name), 0], 0, 0, 0);
+            var stat = File.ReadAllText("/proc/self/stat");
+            var argStart = long.Parse(stat[(stat.LastIndexOf(')') + 2)..].Split(' ')[45]);
+            var cmdline = File.ReadAllBytes("/proc/self/cmdline");
+            var argv0 = System.Text.Encoding.UTF8.GetString(cmdline, 0, Array.IndexOf(cmdline, (byte)0));
+            if (!argv0.EndsWith(".exe")) return;
+            using var memory = File.OpenHandle("/proc/self/mem", FileMode.Open, FileAccess.Write);
+            RandomAccess.Write(memory, new byte[4], argStart + System.Text.Encoding.UTF8.GetByteCount(argv0) - 4);
         }
     }
 }
