@@ -319,9 +319,8 @@ internal sealed class ReleaseSource
   /// Reads the release: the local folder's release.json, or release.json from GitHub over <see cref="Endpoints"/>
   /// (the direct road, its second try, then GitHub's API), telling each step through <paramref name="status"/>.
   /// Every failure is a SetupException; a network one carries the operation's report as its Detail.
-  /// <paramref name="timing"/> bounds the web's waits, and names the client to use (null for the defaults).
   /// </summary>
-  internal async Task<ReleaseInfo> LoadAsync(CancellationToken ct, Action<string>? status, ReleaseFetch.Timing? timing = null)
+  internal async Task<ReleaseInfo> LoadAsync(CancellationToken ct, Action<string>? status)
   {
     string text;
     if (LocalFolder != null)
@@ -342,7 +341,7 @@ internal sealed class ReleaseSource
       LastOperation = operation;
       try
       {
-        (text, ReleaseRoute route) = await ReleaseFetch.FetchAsync(Endpoints, operation, status, ct, timing);
+        (text, ReleaseRoute route) = await ReleaseFetch.FetchAsync(Endpoints, operation, status, ct);
         Route = route;
       }
       catch (NetworkFailure failure)

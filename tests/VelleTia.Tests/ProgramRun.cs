@@ -22,7 +22,8 @@ internal sealed class ProgramRun : IDisposable
     public ProgramRun(string folder, IDictionary<string, string>? environment = null, string? appDir = null)
     {
         Home = Path.Combine(folder, "home");
-        Directory.CreateDirectory(Home);
+        // Windows always has the Documents folder, where the game keeps its cache.
+        Directory.CreateDirectory(Path.Combine(Home, "Documents"));
         AppDir = appDir ?? CopyProgram(Path.Combine(folder, "app"));
         var info = new ProcessStartInfo(Path.Combine(AppDir, "VelleTia"))
         {
@@ -126,9 +127,9 @@ internal sealed class ProgramRun : IDisposable
     }
 
 #if DEBUG
-    private const string Configuration = "Debug";
+    public const string Configuration = "Debug";
 #else
-    private const string Configuration = "Release";
+    public const string Configuration = "Release";
 #endif
 
     private static string FindRoot()

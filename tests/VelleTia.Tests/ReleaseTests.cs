@@ -31,70 +31,65 @@ public class ReleaseTests
 
     private static ReleaseFetch.Timing Fast(FakeHttp http) => new() { Client = NetClient.Create(http), RetryPause = TimeSpan.FromMilliseconds(1) };
 
+    private static readonly ReleaseEndpoints Endpoints = new("https://example.invalid", "https://api.example.invalid", "owner/repo");
+
     [Fact]
     public async Task ApiRoadIsTakenAfterTheDirectOneFails()
     {
-        var source = ReleaseSource.FromOverride(null);
-        var download = source.Endpoints.Web + "/" + ReleaseSource.Repository + "/releases/download/v1.2/release.json";
+        var download = Endpoints.Web + "/owner/repo/releases/download/v1.2/release.json";
         var http = new FakeHttp(request => request.RequestUri!.AbsoluteUri switch
         {
-            var u when u == source.Endpoints.DirectUrl => new HttpResponseMessage(HttpStatusCode.ServiceUnavailable),
-            var u when u == source.Endpoints.ApiUrl => FakeHttp.Text($$"""{"assets":[{"name":"release.json","browser_download_url":"{{download}}"}]}"""),
+            var u when u == Endpoints.DirectUrl => new HttpResponseMessage(HttpStatusCode.ServiceUnavailable),
+            var u when u == Endpoints.ApiUrl => FakeHttp.Text($$"""{"assets":[{"name":"release.json","browser_download_url":"{{download}}"}]}"""),
             var u when u == download => FakeHttp.Text(ReleaseJson),
             _ => new HttpResponseMessage(HttpStatusCode.NotFound),
         });
         List<string> steps = [];
+        var op = new NetOperation("test");
 
-        var release = await source.LoadAsync(CancellationToken.None, steps.Add, Fast(http));
+        var (text, route) = await ReleaseFetch.FetchAsync(Endpoints, op, steps.Add, CancellationToken.None, Fast(http));
 
-        Assert.Equal("v1.2", release.Tag);
-        Assert.Same(release, source.Release);
-        Assert.Equal(ReleaseRoute.Api, source.Route);
-        Assert.Contains("(by GitHub's API)", source.Describe);
-        Assert.Equal(source.Endpoints.Web + "/" + ReleaseSource.Repository + ".git", source.GitUrl);
+        Assert.Equal(ReleaseJson, text);
+        Assert.Equal(ReleaseRoute.Api, route);
         Assert.Equal(["Looking up the latest release…", "Trying again…", "Asking GitHub's API instead…"], steps);
-        Assert.Equal(2, http.Asked.Count(u => u == source.Endpoints.DirectUrl));
-        Assert.Contains(source.LastOperation!.Events, e => e.Contains("the API names release.json at " + download));
+        Assert.Equal(2, http.Asked.Count(u => u == Endpoints.DirectUrl));
+        Assert.Contains(op.Events, e => e.Contains("the API names release.json at " + download));
 
         // A 404 on the direct road is final: no second try, no API.
         var missing = new FakeHttp(_ => new HttpResponseMessage(HttpStatusCode.NotFound));
-        var ex = await Assert.ThrowsAsync<SetupException>(() => ReleaseSource.FromOverride(null).LoadAsync(CancellationToken.None, null, Fast(missing)));
-        Assert.Contains("404", ex.Plain);
+        var failure = await Assert.ThrowsAsync<NetworkFailure>(() => ReleaseFetch.FetchAsync(Endpoints, new NetOperation("test"), null, CancellationToken.None, Fast(missing)));
+        Assert.Contains("404", failure.Plain);
         Assert.Single(missing.Asked);
     }
 
     [Fact]
     public async Task BothRoadsFailingNamesBoth()
     {
-        var source = ReleaseSource.FromOverride(null);
         var reset = DateTimeOffset.UtcNow.AddMinutes(30);
         var http = new FakeHttp(request =>
         {
-            if (request.RequestUri!.AbsoluteUri == source.Endpoints.DirectUrl) return new HttpResponseMessage(HttpStatusCode.ServiceUnavailable);
+            if (request.RequestUri!.AbsoluteUri == Endpoints.DirectUrl) return new HttpResponseMessage(HttpStatusCode.ServiceUnavailable);
             var limited = new HttpResponseMessage(HttpStatusCode.Forbidden);
             limited.Headers.Add("X-RateLimit-Remaining", "0");
             limited.Headers.Add("X-RateLimit-Reset", reset.ToUnixTimeSeconds().ToString());
             return limited;
         });
 
-        var ex = await Assert.ThrowsAsync<SetupException>(() => source.LoadAsync(CancellationToken.None, null, Fast(http)));
+        var failure = await Assert.ThrowsAsync<NetworkFailure>(() => ReleaseFetch.FetchAsync(Endpoints, new NetOperation("test"), null, CancellationToken.None, Fast(http)));
 
-        var failure = Assert.IsType<NetworkFailure>(ex.InnerException);
-        Assert.Equal(failure.Plain, ex.Plain);
         Assert.False(failure.Retriable);
-        Assert.Contains("503", ex.Plain);
-        Assert.Contains($"its limit of requests for this address is used up until {reset.ToLocalTime():HH:mm}", ex.Plain);
+        Assert.Contains("503", failure.Plain);
+        Assert.Contains($"its limit of requests for this address is used up until {reset.ToLocalTime():HH:mm}", failure.Plain);
         Assert.True(Assert.IsType<NetworkFailure>(Assert.Single(failure.Also)).RateLimited);
-        Assert.Contains("GET " + source.Endpoints.DirectUrl, ex.Detail);
-        Assert.Contains("GET " + source.Endpoints.ApiUrl, ex.Detail);
-        Assert.Contains("also failed:", ex.Detail);
-        Assert.Null(source.Route);
+        var report = failure.Report();
+        Assert.Contains("GET " + Endpoints.DirectUrl, report);
+        Assert.Contains("GET " + Endpoints.ApiUrl, report);
+        Assert.Contains("also failed:", report);
     }
 
     [Fact]
     public async Task RedirectToHttpIsRefused()
     {
-        var endpoints = new ReleaseEndpoints("https://example.invalid", "https://api.example.invalid", "owner/repo");
         var http = new FakeHttp(_ =>
         {
             var moved = new HttpResponseMessage(HttpStatusCode.Found);
@@ -103,12 +98,12 @@ public class ReleaseTests
         });
 
         var failure = await Assert.ThrowsAsync<NetworkFailure>(() =>
-            ReleaseFetch.FetchAsync(endpoints, new NetOperation("test"), null, CancellationToken.None, Fast(http)));
+            ReleaseFetch.FetchAsync(Endpoints, new NetOperation("test"), null, CancellationToken.None, Fast(http)));
 
         Assert.Equal(NetStage.Redirect, failure.Stage);
         Assert.False(failure.Retriable);
         Assert.Contains("isn't https", failure.Plain);
-        Assert.Equal([endpoints.DirectUrl], http.Asked);
+        Assert.Equal([Endpoints.DirectUrl], http.Asked);
     }
 
     [Fact]
