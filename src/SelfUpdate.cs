@@ -172,6 +172,25 @@ internal static class SelfUpdate
         catch { TryDelete(part); throw; }
     }
 
+    /// <summary>Downloads the asset into the launcher's download folder, its size and SHA-256 checked; the return is the file.</summary>
+    /// <remarks>
+    /// Like <see cref="CopyVerifiedAsync"/>, the bytes go to a .part file that takes the final name only once they
+    /// match release.json.
+    /// </remarks>
+    public static async Task<string> DownloadAsync(UpdateAsset asset, string folder, Action<long, long>? progress, bool allowLoopbackHttp, CancellationToken cancel)
+    {
+        Validate(asset, allowLoopbackHttp);
+        MakeDownloadFolder(folder);
+        string final = Path.Combine(folder, asset.Name), part = final + ".part";
+        try
+        {
+            await FetchAsync(asset, part, progress, cancel, handler: null, stall: TimeSpan.FromSeconds(30), allowLoopbackHttp);
+            File.Move(part, final, overwrite: true);
+            return final;
+        }
+        catch { TryDelete(part); throw; }
+    }
+
     private static void TryDelete(string path)
     {
         try { File.Delete(path); } catch (IOException) { } catch (UnauthorizedAccessException) { }
