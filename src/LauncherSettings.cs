@@ -18,9 +18,9 @@ internal sealed record LauncherSettings
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public int? HudRate         { get; init; }
 
     public bool   SettingsInGameFile { get; init; }
-    public string ExtraArguments     { get; init; } = "";
-    public bool   CheckForUpdates    { get; init; } = true;
-    public bool   CloseOnLaunch      { get; init; } = true;
+    public string ExtraArguments     { get; set; } = "";
+    public bool   CheckForUpdates    { get; set; } = true;
+    public bool   CloseOnLaunch      { get; set; } = true;
     public bool   AutoPlay           { get; init; }
 
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public string? ShaderPrepSkipPack { get; init; }
