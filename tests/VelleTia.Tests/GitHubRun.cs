@@ -1,5 +1,7 @@
 using StandInGitHub;
 
+// The tests run one at a time: a launcher locks its settings while any process named welmelix runs, and the
+// programs the tests start are many.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace VelleTia.Tests;

@@ -1,17 +1,6 @@
 namespace VelleTia.Tests;
 
-/// <summary>
-/// Tests whose launcher must not see a game running: the settings lock while any process named welmelix runs, so they
-/// run alone, after the tests that may start the stand-in game.
-/// </summary>
-[CollectionDefinition(Name, DisableParallelization = true)]
-public class NoGameRunning
-{
-    public const string Name = "No game running";
-}
-
 /// <summary>The launcher started in a checkout of the game's repository, its program in launcher/app as a build puts it.</summary>
-[Collection(NoGameRunning.Name)]
 public class LauncherTests
 {
     private static ProgramRun Start(TempFolder temp, string checkout) =>

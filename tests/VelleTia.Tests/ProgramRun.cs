@@ -22,7 +22,9 @@ internal sealed class ProgramRun : IDisposable
     public ProgramRun(string folder, IDictionary<string, string>? environment = null, string? appDir = null)
     {
         Home = Path.Combine(folder, "home");
-        // Windows always has the Documents folder, where the game keeps its cache.
+        // Windows always has the local application data and Documents folders (the default install folder and the
+        // game's cache).
+        Directory.CreateDirectory(Path.Combine(Home, ".local", "share"));
         Directory.CreateDirectory(Path.Combine(Home, "Documents"));
         AppDir = appDir ?? CopyProgram(Path.Combine(folder, "app"));
         var info = new ProcessStartInfo(Path.Combine(AppDir, "VelleTia"))
