@@ -17,7 +17,8 @@ internal sealed class GitHubRun : IDisposable
     public GitHubRun(string folder, int? failDirect = null)
     {
         Dir = Path.Combine(folder, "github");
-        StandIn.Write(Dir, Path.Combine(ProgramRun.Root, "stubs", "game", "bin", ProgramRun.Configuration, "net10.0"));
+        StandIn.Write(Dir, Path.Combine(ProgramRun.Root, "stubs", "game", "bin", ProgramRun.Configuration, "net10.0"),
+            Path.Combine(ProgramRun.Root, "stubs", "installer", "welmelix-setup.exe"));
         served = StandIn.Serve(Dir, failDirect);
     }
 
