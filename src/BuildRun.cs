@@ -14,25 +14,14 @@ internal sealed record BuildRunOptions(string LauncherDir, string LogsDir, strin
 /// </summary>
 internal sealed class BuildRun
 {
-    private readonly Process process;
-    private readonly StreamWriter log;
-    private readonly Action<string> onLine;
+    private readonly LoggedProcess run;
 
     /// <summary>Starts the script; throws IOException, UnauthorizedAccessException or Win32Exception when it can't.</summary>
     public BuildRun(BuildKind kind, Action<string> onLine, BuildRunOptions? options)
     {
-        this.onLine = onLine;
         IsUpdate = kind == BuildKind.Update || options?.IsUpdate == true;
         var launcherDir = options?.LauncherDir ?? Paths.LauncherDir;
-        var logsDir = options?.LogsDir ?? Paths.LogsDir;
-        var info = new ProcessStartInfo(WindowsPowerShell.Locate(out var note))
-        {
-            UseShellExecute = false,
-            WorkingDirectory = launcherDir,
-            RedirectStandardInput = true,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        };
+        var info = new ProcessStartInfo(WindowsPowerShell.Locate(out var note)) { WorkingDirectory = launcherDir };
         foreach (var arg in new[] { "-NoProfile", "-ExecutionPolicy", "Bypass", "-File", Path.Combine(launcherDir, "build-game.ps1") })
             info.ArgumentList.Add(arg);
         foreach (var arg in options?.Arguments ?? [])
@@ -42,36 +31,18 @@ internal sealed class BuildRun
         if (options is null) Paths.AddGitDir(info);
         else if (options.GitDir is { } git) info.Environment["PATH"] = git + Path.PathSeparator + info.Environment["PATH"];
 
-        Directory.CreateDirectory(logsDir);
-        LogFile = Path.Combine(logsDir, $"build-{DateTime.Now:yyyyMMdd-HHmmss}.log");
-        log = new StreamWriter(LogFile, append: true) { AutoFlush = true };
-        log.WriteLine("> " + info.FileName + " " + string.Join(' ', info.ArgumentList));
-        if (note is not null) Line(note);
-
-        process = new Process { StartInfo = info };
-        process.OutputDataReceived += (_, e) => { if (e.Data is not null) Line(e.Data); };
-        process.ErrorDataReceived += (_, e) => { if (e.Data is not null) Line(e.Data); };
+        LogFile = Path.Combine(options?.LogsDir ?? Paths.LogsDir, $"build-{DateTime.Now:yyyyMMdd-HHmmss}.log");
         StartedUtc = DateTime.UtcNow;
-        try { process.Start(); }
-        catch (Exception ex) when (ex is Win32Exception or IOException or UnauthorizedAccessException)
-        {
-            log.WriteLine("couldn't start: " + ex.Message);
-            log.Dispose();
-            throw;
-        }
-        // The script asks nothing: an input that is closed at once can't hold it up.
-        process.StandardInput.Close();
-        process.BeginOutputReadLine();
-        process.BeginErrorReadLine();
-        Completion = Finish();
+        run = new LoggedProcess(info, LogFile, ["> " + info.FileName + " " + string.Join(' ', info.ArgumentList)], onLine);
+        if (note is not null) run.Line(note);
     }
 
     public DateTime StartedUtc { get; }
 
     /// <summary>The script's exit code, once it and its output have ended.</summary>
-    public Task<int> Completion { get; }
+    public Task<int> Completion => run.Completion;
 
-    public bool StopRequested { get; private set; }
+    public bool StopRequested => run.StopRequested;
 
     /// <summary>An update's build: the kind asked for one, or the options come from an update.</summary>
     public bool IsUpdate { get; }
@@ -79,35 +50,7 @@ internal sealed class BuildRun
     public string LogFile { get; }
 
     /// <summary>Ends the script and everything it started.</summary>
-    public void Stop()
-    {
-        StopRequested = true;
-        try { process.Kill(entireProcessTree: true); }
-        catch (InvalidOperationException) { } // it has ended already
-        catch (Win32Exception) { }
-    }
-
-    private void Line(string line)
-    {
-        lock (log)
-        {
-            try { log.WriteLine(line); }
-            catch (Exception e) when (e is IOException or ObjectDisposedException) { }
-        }
-        onLine(line);
-    }
-
-    private async Task<int> Finish()
-    {
-        await process.WaitForExitAsync();
-        var code = process.ExitCode;
-        lock (log)
-        {
-            log.WriteLine((StopRequested ? "stopped, exit code " : "exit code ") + code);
-            log.Dispose();
-        }
-        return code;
-    }
+    public void Stop() => run.Stop();
 }
 
 /// <summary>Windows' application control (Smart App Control, or an App Control for Business policy) refusing to start a program.</summary>

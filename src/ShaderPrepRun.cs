@@ -1,4 +1,3 @@
-using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
 using System.Security.Cryptography;
@@ -30,10 +29,9 @@ internal sealed record ShaderPrepProgress(string Step, long Done, long Total)
 internal sealed class ShaderPrepRun
 {
     public const int Prepared = 0, Failed = 1, Unfinished = 2;
-    private const string Said = "prep ";
+    private const string Prep = "prep ";
 
-    private readonly Process process;
-    private readonly StreamWriter log;
+    private readonly LoggedProcess run;
     private readonly Action<ShaderPrepProgress> progress;
 
     /// <summary>Starts the pass; throws Win32Exception or IOException when the game can't start.</summary>
@@ -43,30 +41,10 @@ internal sealed class ShaderPrepRun
         Reason = reason;
         var info = new ProcessStartInfo(gameExe, (arguments + " --prepare_shaders" + (manual ? " --retry_shader_pack" : "")).Trim())
         {
-            UseShellExecute = false,
             WorkingDirectory = Path.GetDirectoryName(gameExe),
-            RedirectStandardInput = true,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
         };
-        Directory.CreateDirectory(logsDir);
-        log = new StreamWriter(Path.Combine(logsDir, $"shaders-{DateTime.Now:yyyyMMdd-HHmmss}.log"), append: true) { AutoFlush = true };
-        log.WriteLine("> " + gameExe + " " + info.Arguments);
-        log.WriteLine("why: " + (reason ?? (manual ? "asked for" : "after the build")));
-        process = new Process { StartInfo = info };
-        process.OutputDataReceived += (_, e) => { if (e.Data is not null) Line(e.Data); };
-        process.ErrorDataReceived += (_, e) => { if (e.Data is not null) Line(e.Data); };
-        try { process.Start(); }
-        catch (Exception ex) when (ex is Win32Exception or IOException)
-        {
-            log.WriteLine("couldn't start: " + ex.Message);
-            log.Dispose();
-            throw;
-        }
-        process.StandardInput.Close();
-        process.BeginOutputReadLine();
-        process.BeginErrorReadLine();
-        Completion = Finish();
+        run = new LoggedProcess(info, Path.Combine(logsDir, $"shaders-{DateTime.Now:yyyyMMdd-HHmmss}.log"),
+            ["> " + gameExe + " " + info.Arguments, "why: " + (reason ?? (manual ? "asked for" : "after the build"))], Said);
     }
 
     /// <summary>The shader pack the game adds unless a setting names another one.</summary>
@@ -86,9 +64,9 @@ internal sealed class ShaderPrepRun
     public static bool IsTransient(int code) => code == Unfinished;
 
     /// <summary>The game's exit code, once it and its output have ended.</summary>
-    public Task<int> Completion { get; }
+    public Task<int> Completion => run.Completion;
 
-    public bool StopRequested { get; private set; }
+    public bool StopRequested => run.StopRequested;
 
     /// <summary>Why the pass runs (ShaderStamp.Check's reason), or null after a build and when asked for.</summary>
     public string? Reason { get; }
@@ -102,23 +80,12 @@ internal sealed class ShaderPrepRun
     public bool ImportDisabled { get; private set; }
 
     /// <summary>Ends the game; an import it was in the middle of is done again at the next start.</summary>
-    public void Stop()
-    {
-        StopRequested = true;
-        try { process.Kill(entireProcessTree: true); }
-        catch (InvalidOperationException) { } // it has ended already
-        catch (Win32Exception) { }
-    }
+    public void Stop() => run.Stop();
 
-    private void Line(string line)
+    private void Said(string line)
     {
-        lock (log)
-        {
-            try { log.WriteLine(line); }
-            catch (Exception e) when (e is IOException or ObjectDisposedException) { }
-        }
-        if (!line.StartsWith(Said, StringComparison.Ordinal)) return;
-        var words = line[Said.Length..].Split(' ', 4);
+        if (!line.StartsWith(Prep, StringComparison.Ordinal)) return;
+        var words = line[Prep.Length..].Split(' ', 4);
         switch (words[0])
         {
             case "progress" when words.Length == 4 && long.TryParse(words[1], CultureInfo.InvariantCulture, out var done)
@@ -132,21 +99,9 @@ internal sealed class ShaderPrepRun
                 ImportDisabled = true;
                 break;
             case "error" when words.Length > 1:
-                ErrorMessage = line[(Said.Length + "error ".Length)..].Trim();
+                ErrorMessage = line[(Prep.Length + "error ".Length)..].Trim();
                 break;
         }
-    }
-
-    private async Task<int> Finish()
-    {
-        await process.WaitForExitAsync();
-        var code = process.ExitCode;
-        lock (log)
-        {
-            log.WriteLine((StopRequested ? "stopped, exit code " : "exit code ") + code);
-            log.Dispose();
-        }
-        return code;
     }
 }
 
