@@ -449,7 +449,9 @@ sealed partial class SetupEngine
         }
         catch
         {
-            Set(id, s => s with { State = StepState.Failed, Remaining = null }, true);
+            // A step that finished hands the failure on to the one it also finishes (the translation to the build).
+            var failed = StateOf(id) == StepState.Done && alsoFinishes is [var next, ..] ? next : id;
+            Set(failed, s => s with { State = StepState.Failed, Remaining = null }, true);
             throw;
         }
     }
@@ -581,11 +583,13 @@ sealed partial class SetupEngine
             throw new SetupException(found.Headline + ". " + found.Detail, $"verdict {found.Verdict}");
         }
 
+        var copied = false;
         using (source)
         {
-            var progress = new Progress<CopyProgress>(p => Progress(StepId.Game,
+            // Progress<T> reports on the thread pool: one that comes after the step's last line is dropped.
+            var progress = new Progress<CopyProgress>(p => { lock (gate) { if (!copied) Progress(StepId.Game,
                 p.Total == 0 ? null : (double)p.Done / p.Total,
-                $"{GameChecker.FormatSize(p.Done)} of {GameChecker.FormatSize(p.Total)}  ·  {p.File}"));
+                $"{GameChecker.FormatSize(p.Done)} of {GameChecker.FormatSize(p.Total)}  ·  {p.File}"); } });
 
             if (ctx.Choices.UseInPlace)
             {
@@ -601,6 +605,7 @@ sealed partial class SetupEngine
             }
         }
 
+        copied = true;
         Progress(StepId.Game, 1, ctx.Choices.UseInPlace ? "Checked" : "Copied and checked");
         Log(StepId.Game, "the game's files are checked");
     }
