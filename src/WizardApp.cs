@@ -1088,7 +1088,7 @@ internal sealed class WizardApp : Component
                         }
                         if (runState == RunState.Failed)
                         {
-                            buttons.Add(Factories.Button("Report it on GitHub", () => OpenPath("https://github.com/" + ReleaseSource.Repository + "/issues")));
+                            buttons.Add(Factories.Button("Report it on GitHub", () => OpenPath("https://git.example/recomp-maintainer/welmelix-recomp/issues")));
                         }
                         // Back goes to the check page when a game was checked, and to the welcome
                         // page when the run came straight from an adopted install.

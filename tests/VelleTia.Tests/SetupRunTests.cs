@@ -93,7 +93,7 @@ public class SetupRunTests
         Assert.Contains("clipboard: Midnight Club: Los Angeles setup log", screen);
         Assert.Contains("FAILED: Building the game failed", screen);
         run.Send("click Report it on GitHub");
-        Assert.Contains("xdg-open: https://github.com/" + ReleaseSource.Repository + "/issues", run.Output);
+        Assert.Contains("xdg-open: https://git.example/recomp-maintainer/welmelix-recomp/issues", run.Output);
     }
 
     [Fact]
