@@ -31,5 +31,17 @@ internal sealed class GitHubRun : IDisposable
         ["SSL_CERT_FILE"] = served.CaFile,
     };
 
+    /// <summary>
+    /// A clone of the served repository at <paramref name="folder"/> (origin is the stand-in), with the program's build
+    /// output in launcher/app, built after the clone as a checkout's launcher is: the launcher runs on that checkout.
+    /// </summary>
+    public string Checkout(string folder)
+    {
+        TestRepos.Git(Path.GetDirectoryName(folder)!, "clone", "--quiet", served.Web + "/" + StandIn.Repository + ".git", folder);
+        var app = ProgramRun.CopyProgram(Path.Combine(folder, "launcher", "app"));
+        File.SetLastWriteTimeUtc(Path.Combine(app, "VelleTia"), DateTime.UtcNow);
+        return folder;
+    }
+
     public void Dispose() => served.Dispose();
 }

@@ -82,6 +82,8 @@ internal sealed class ProgramRun : IDisposable
 
     public bool HasExited => process.HasExited;
 
+    public int Id => process.Id;
+
     private string NextScreen(TimeSpan within)
     {
         var until = DateTime.UtcNow + within;
