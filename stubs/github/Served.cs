@@ -111,6 +111,19 @@ public sealed class Served : IDisposable
         }
         context.Response.ContentType = "application/octet-stream";
         context.Response.ContentLength = new FileInfo(file).Length;
+        if (Path.GetFileName(file) == StandIn.InstallerName)
+        {
+            // The installer comes in pieces a quarter of a second apart, as over a slow link, so that the
+            // launcher's progress while it downloads it can be seen.
+            var bytes = await File.ReadAllBytesAsync(file);
+            for (var at = 0; at < bytes.Length; at += 1024)
+            {
+                await context.Response.Body.WriteAsync(bytes.AsMemory(at, Math.Min(1024, bytes.Length - at)));
+                await context.Response.Body.FlushAsync();
+                await Task.Delay(250);
+            }
+            return;
+        }
         await context.Response.SendFileAsync(file);
     }
 

@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Text.RegularExpressions;
+using StandInGitHub;
 using VelleTia.Setup;
 using Welmelix.Updating;
 
@@ -126,5 +128,37 @@ public class LauncherUpdateTests
         // Plain http only where the release's addresses allow it.
         await Assert.ThrowsAsync<UpdateException>(() => SelfUpdate.DownloadAsync(new UpdateAsset("welmelix-setup.exe", url, hash, body.Length), folder, null, false, CancellationToken.None));
         server.Stop();
+    }
+
+    [Fact]
+    public void TheLauncherTheSetupPutThereUpdatesItself()
+    {
+        using var temp = new TempFolder();
+        using var github = new GitHubRun(temp.Path);
+        SetupInstall.Make(temp, github);
+        // The setup's installer's marks beside the launcher: the first release's, with every file it put there.
+        var app = SetupInstall.App(temp);
+        var files = Directory.GetFiles(app).Select(Path.GetFileName).Where(name => name is not ("install.json" or "settings.json")).ToList();
+        File.WriteAllText(Path.Combine(app, "installed.txt"), "version=1.0.0\ntag=v1.0.0\n");
+        File.WriteAllLines(Path.Combine(app, FolderSwap.ManifestFile), [.. files!, "installed.txt"]);
+        StandIn.Publish(github.Dir);
+        using var run = SetupInstall.Launcher(temp, github);
+
+        Assert.Contains("[Update the launcher]", run.Wait("A newer launcher is in v1.1.0"));
+        run.Type("click Update the launcher");
+        run.Wait("Updating: Downloading the new launcher");
+        Assert.Equal(0, run.ExitCode(TimeSpan.FromMinutes(1)));
+
+        // The stand-in installer puts the launcher back in place and starts it on this input; it waits up to a
+        // minute for the new launcher's ready marker and logs what it saw.
+        var log = Path.Combine(run.Home, "welmelix-setup.log");
+        var text = "";
+        for (var until = DateTime.UtcNow.AddSeconds(90); DateTime.UtcNow < until && !text.Contains("ready:"); Thread.Sleep(500))
+            text = File.Exists(log) ? File.ReadAllText(log) : "";
+        Assert.Matches($@"asked: --update --wait-pid \d+ --dir {Regex.Escape(app)} --ready-file ", text);
+        Assert.Contains("ready: the marker appeared", text);
+        Assert.Contains("tag=v1.1.0", File.ReadAllText(Path.Combine(app, "installed.txt")));
+        // The new launcher removed the old folder and the download at its start.
+        Assert.False(Directory.Exists(app + ".old") || Directory.Exists(app + ".download"));
     }
 }
