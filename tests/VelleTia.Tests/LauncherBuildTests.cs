@@ -34,10 +34,7 @@ public class LauncherBuildTests
     private static void Settings(string checkout, string json) =>
         File.WriteAllText(Path.Combine(checkout, "launcher", "settings.json"), json);
 
-    // The command lines of the processes running now.
-    private static IEnumerable<string> CommandLines() => Directory.GetDirectories("/proc")
-        .Where(dir => Path.GetFileName(dir).All(char.IsAsciiDigit))
-        .Select(dir => { try { return File.ReadAllText(Path.Combine(dir, "cmdline")).Replace('\0', ' '); } catch (IOException) { return ""; } });
+    private static IEnumerable<string> CommandLines() => ProgramRun.Processes().Select(p => p.Line);
 
     /// <summary>The command line of the game played from this checkout (not its shader pass); null when it doesn't run.</summary>
     private static string? Game(string checkout) =>

@@ -19,8 +19,11 @@ internal sealed class ProgramRun : IDisposable
     public string AppDir { get; }
     public string Home { get; }
 
+    private readonly string folder;
+
     public ProgramRun(string folder, IDictionary<string, string>? environment = null, string? appDir = null)
     {
+        this.folder = folder;
         Home = Path.Combine(folder, "home");
         // Windows always has the local application data and Documents folders (the default install folder and the
         // game's cache).
@@ -144,10 +147,18 @@ internal sealed class ProgramRun : IDisposable
         throw new DirectoryNotFoundException("the project's folder");
     }
 
+    /// <summary>The processes running now, with their command lines.</summary>
+    public static IEnumerable<(int Id, string Line)> Processes() => Directory.GetDirectories("/proc")
+        .Where(dir => Path.GetFileName(dir).All(char.IsAsciiDigit))
+        .Select(dir => { try { return (int.Parse(Path.GetFileName(dir)), File.ReadAllText(Path.Combine(dir, "cmdline")).Replace('\0', ' ')); } catch (IOException) { return (0, ""); } });
+
     public void Dispose()
     {
         try { process.StandardInput.Close(); } catch (IOException) { }
         if (!process.WaitForExit(5000)) process.Kill(entireProcessTree: true);
         process.Dispose();
+        // What it started from the test's folder (a game still playing, a build) ends with the test.
+        foreach (var (id, _) in Processes().Where(p => p.Line.Contains(folder)))
+            try { Process.GetProcessById(id).Kill(entireProcessTree: true); } catch (Exception e) when (e is ArgumentException or InvalidOperationException) { }
     }
 }
