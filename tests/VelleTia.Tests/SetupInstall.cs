@@ -7,18 +7,22 @@ namespace VelleTia.Tests;
 /// </summary>
 internal static class SetupInstall
 {
+    /// <summary>The install's folder.</summary>
+    public static string Install(TempFolder temp) => Path.Combine(temp.Path, "install");
+
+    /// <summary>The development options of the automatic run: the stand-in's .iso into the install's folder.</summary>
+    public static Dictionary<string, string> Automatic(TempFolder temp, GitHubRun github) => new(github.Environment)
+    {
+        ["WELMELIX_AUTO"] = "1",
+        ["WELMELIX_GAME"] = Path.Combine(github.Dir, "game.iso"),
+        ["WELMELIX_INSTALL_DIR"] = Install(temp),
+    };
+
     /// <summary>Runs the setup until the game is ready; the return is the install's folder.</summary>
     public static string Make(TempFolder temp, GitHubRun github)
     {
-        var install = Path.Combine(temp.Path, "install");
-        var environment = new Dictionary<string, string>(github.Environment)
-        {
-            ["WELMELIX_AUTO"] = "1",
-            ["WELMELIX_GAME"] = Path.Combine(github.Dir, "game.iso"),
-            ["WELMELIX_INSTALL_DIR"] = install,
-        };
-        using (var setup = new ProgramRun(temp.Path, environment)) setup.Wait("Your game is ready");
-        return install;
+        using (var setup = new ProgramRun(temp.Path, Automatic(temp, github))) setup.Wait("Your game is ready");
+        return Install(temp);
     }
 
     /// <summary>The app folder the setup ran from.</summary>

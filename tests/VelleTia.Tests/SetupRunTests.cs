@@ -101,12 +101,9 @@ public class SetupRunTests
     {
         using var temp = new TempFolder();
         using var github = new GitHubRun(temp.Path);
-        var install = Path.Combine(temp.Path, "install");
+        var install = SetupInstall.Install(temp);
         var shots = Path.Combine(temp.Path, "shots");
-        var environment = github.Environment;
-        environment["WELMELIX_AUTO"] = "1";
-        environment["WELMELIX_GAME"] = Path.Combine(github.Dir, "game.iso");
-        environment["WELMELIX_INSTALL_DIR"] = install;
+        var environment = SetupInstall.Automatic(temp, github);
         environment["WELMELIX_GAME_ARGUMENTS"] = "--log_file=run.log";
         environment["WELMELIX_SHOTS"] = shots;
         using var run = new ProgramRun(temp.Path, environment);
@@ -135,11 +132,8 @@ public class SetupRunTests
     {
         using var temp = new TempFolder();
         using var github = new GitHubRun(temp.Path);
-        var install = Path.Combine(temp.Path, "install");
-        var environment = github.Environment;
-        environment["WELMELIX_AUTO"] = "1";
-        environment["WELMELIX_GAME"] = Path.Combine(github.Dir, "game.iso");
-        environment["WELMELIX_INSTALL_DIR"] = install;
+        var install = SetupInstall.Install(temp);
+        var environment = SetupInstall.Automatic(temp, github);
         environment["WELMELIX_QUIT_AFTER"] = "15";
         // A build that would still be running long after the timer.
         environment["STANDIN_BUILD_SECONDS"] = "600";
