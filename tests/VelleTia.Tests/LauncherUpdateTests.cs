@@ -145,7 +145,7 @@ public class LauncherUpdateTests
         using var run = SetupInstall.Launcher(temp, github);
 
         Assert.Contains("[Update the launcher]", run.Wait("A newer launcher is in v1.1.0"));
-        run.Type("click Update the launcher");
+        run.Send("click Update the launcher");
         run.Wait("Updating: Downloading the new launcher");
         Assert.Equal(0, run.ExitCode(TimeSpan.FromMinutes(1)));
 
