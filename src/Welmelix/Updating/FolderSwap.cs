@@ -30,10 +30,7 @@ public static class FolderSwap
     /// </summary>
     public static string? InstallRootInside(string folder)
     {
-        if (InstallRecord.Load(InstallRecord.PointerFile(folder))?.InstallRoot is not { } root) return null;
-        string inside = Path.GetFullPath(root).TrimEnd('\\', '/'), outside = Path.GetFullPath(folder).TrimEnd('\\', '/');
-        return inside.Equals(outside, StringComparison.OrdinalIgnoreCase)
-            || inside.StartsWith(outside + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ? root : null;
+        return InstallRecord.Load(InstallRecord.PointerFile(folder))?.InstallRoot is { } root && PathBudget.IsInside(root, folder) ? root : null;
     }
 
     /// <summary>The folder's manifest; null when the setup left none (or it can't be read).</summary>
