@@ -158,7 +158,12 @@ internal sealed class ProgramRun : IDisposable
         if (!process.WaitForExit(5000)) process.Kill(entireProcessTree: true);
         process.Dispose();
         // What it started from the test's folder (a game still playing, a build) ends with the test.
-        foreach (var (id, _) in Processes().Where(p => p.Line.Contains(folder)))
+        var started = Processes().Where(p => p.Line.Contains(folder)).Select(p => p.Id).ToList();
+        foreach (var id in started)
             try { Process.GetProcessById(id).Kill(entireProcessTree: true); } catch (Exception e) when (e is ArgumentException or InvalidOperationException) { }
+        // One whose launcher has gone stays listed under its name until the system's first process reaps it, and a
+        // launcher counts any process named welmelix as the game running: the next test starts once they are gone.
+        for (var until = DateTime.UtcNow.AddSeconds(30); started.Any(id => Directory.Exists("/proc/" + id)) && DateTime.UtcNow < until;)
+            Thread.Sleep(100);
     }
 }
