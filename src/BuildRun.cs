@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Diagnostics;
+using VelleTia.Setup;
 
 namespace VelleTia;
 
@@ -29,7 +30,7 @@ internal sealed class BuildRun
         if (kind == BuildKind.ResetSdk) info.ArgumentList.Add("-ResetSdk");
         if (kind == BuildKind.Update) info.ArgumentList.Add("-Update");
         if (options is null) Paths.AddGitDir(info);
-        else if (options.GitDir is { } git) info.Environment["PATH"] = git + Path.PathSeparator + info.Environment["PATH"];
+        else ChildProcess.PutFirstOnPath(info, options.GitDir);
 
         LogFile = Path.Combine(options?.LogsDir ?? Paths.LogsDir, $"build-{DateTime.Now:yyyyMMdd-HHmmss}.log");
         StartedUtc = DateTime.UtcNow;

@@ -36,11 +36,8 @@ internal static class Paths
     public static string Icon => Path.Combine(AppContext.BaseDirectory, "welmelix.ico");
 
     /// <summary>Puts the install's MinGit first on the PATH of a program the launcher starts.</summary>
-    public static void AddGitDir(ProcessStartInfo info)
-    {
-        if (Mode == LaunchMode.Installed && new InstallLayout(InstallRoot!).GitDir is { } git)
-            info.Environment["PATH"] = git + Path.PathSeparator + info.Environment["PATH"];
-    }
+    public static void AddGitDir(ProcessStartInfo info) =>
+        ChildProcess.PutFirstOnPath(info, Mode == LaunchMode.Installed ? new InstallLayout(InstallRoot!).GitDir : null);
 
     private static string? FindCheckout(string folder)
     {

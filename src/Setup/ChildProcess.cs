@@ -26,7 +26,7 @@ internal static class ChildProcess
         };
         foreach (var arg in args) info.ArgumentList.Add(arg);
         if (workingDirectory is not null) info.WorkingDirectory = workingDirectory;
-        if (pathDirectory is not null) info.Environment["PATH"] = pathDirectory + Path.PathSeparator + info.Environment["PATH"];
+        PutFirstOnPath(info, pathDirectory);
 
         using var process = Process.Start(info) ?? throw new Win32Exception(exe + " didn't start");
         var output = ReadLinesAsync(process.StandardOutput, onLine);
@@ -44,6 +44,12 @@ internal static class ChildProcess
         // Every line is handed on before the exit code is.
         await Task.WhenAll(output, errors);
         return process.ExitCode;
+    }
+
+    /// <summary>Puts <paramref name="folder"/>, when given, first on the PATH of the program <paramref name="info"/> starts.</summary>
+    public static void PutFirstOnPath(ProcessStartInfo info, string? folder)
+    {
+        if (folder is not null) info.Environment["PATH"] = folder + Path.PathSeparator + info.Environment["PATH"];
     }
 
     private static async Task ReadLinesAsync(StreamReader reader, Action<string> onLine)
