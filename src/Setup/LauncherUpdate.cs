@@ -30,11 +30,12 @@ internal static class LauncherUpdate
         // Moving there would point the setup's launcher at this install instead of its own.
         string? theirs = RootOf(setupFolder);
         return File.Exists(Path.Combine(setupFolder, "installed.txt")) && theirs != null
-            && !SetupEngine.SamePath(theirs, RootOf(appFolder)) ? Way.OtherInstalled : Way.Move;
+            && !theirs.Equals(RootOf(appFolder), StringComparison.OrdinalIgnoreCase) ? Way.OtherInstalled : Way.Move;
     }
 
-    /// <summary>The install the launcher folder's install.json pointer names; null without one.</summary>
-    private static string? RootOf(string folder) => InstallRecord.Load(InstallRecord.PointerFile(folder))?.InstallRoot;
+    /// <summary>The install the launcher folder's install.json pointer names, as a full path; null without one.</summary>
+    private static string? RootOf(string folder) =>
+        InstallRecord.Load(InstallRecord.PointerFile(folder))?.InstallRoot is { } root ? Path.GetFullPath(root).TrimEnd('\\', '/') : null;
 
     /// <summary>The release's page on GitHub.</summary>
     public static string ReleasePage(ReleaseInfo release) =>
