@@ -18,16 +18,14 @@ public enum BackdropKind { Acrylic }
 
 public sealed class BackdropChoice
 {
-    BackdropChoice(BackdropKind kind) => Kind = kind;
-    internal BackdropKind Kind { get; }
-    public static BackdropChoice Of(BackdropKind kind) => new(kind);
+    BackdropChoice() { }
+    public static BackdropChoice Of(BackdropKind kind) => new();
 }
 
 public sealed class WindowIcon
 {
-    WindowIcon(string path) => Path = path;
-    internal string Path { get; }
-    public static WindowIcon FromPath(string path) => new(path);
+    WindowIcon() { }
+    public static WindowIcon FromPath(string path) => new();
 }
 
 public enum WindowStartPosition { CenterScreen }

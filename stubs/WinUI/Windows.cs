@@ -32,13 +32,10 @@ namespace Windows.ApplicationModel.DataTransfer
         static readonly object Gate = new();
         static readonly List<string> Unreported = [];
 
-        internal static string? Current { get; private set; }
-
         public static void SetContent(DataPackage content)
         {
             lock (Gate)
             {
-                Current = content.Text;
                 if (content.Text is not null) Unreported.Add(content.Text);
             }
         }
