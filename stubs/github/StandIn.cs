@@ -66,14 +66,7 @@ public static class StandIn
             File.Copy(file, to);
         }
         var commit = Commit(work, "The launcher, the build scripts, the SDK's patches and the shader pack", FirstTag);
-
-        var installerAsset = installer is null ? null : Path.Combine(dir, "releases", FirstTag, InstallerName);
-        if (installerAsset is not null)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(installerAsset)!);
-            File.Copy(installer!, installerAsset);
-        }
-        WriteRelease(dir, FreePort(), FreePort(), FirstTag, commit, "2.47.1", "3f9c21ab5e07d4c8a1b26e93f0d75c4a8be1d602", "20250114", installerAsset);
+        WriteRelease(dir, new State(FreePort(), FreePort(), FirstTag), commit, "2.47.1", "3f9c21ab5e07d4c8a1b26e93f0d75c4a8be1d602", "20250114", installer);
     }
 
     /// <summary>
@@ -90,15 +83,9 @@ public static class StandIn
         WriteText(work, "launcher/src/Launcher.cs", LauncherSource(2));
         File.AppendAllText(Path.Combine(work, "README.md"), "\nRelease " + SecondTag + ": a newer launcher, MinGit 2.48.1 and a new SDK.\n");
         var commit = Commit(work, "Prepare release " + SecondTag, SecondTag);
-
         var installer = Path.Combine(dir, "releases", FirstTag, InstallerName);
-        var installerAsset = File.Exists(installer) ? Path.Combine(dir, "releases", SecondTag, InstallerName) : null;
-        if (installerAsset is not null)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(installerAsset)!);
-            File.Copy(installer, installerAsset);
-        }
-        WriteRelease(dir, state.WebPort, state.HttpsPort, SecondTag, commit, "2.48.1", "8d41e07cb3a95f26d1c0e4b7a3928f5c61de0b47", "20250305", installerAsset);
+        WriteRelease(dir, state with { Latest = SecondTag }, commit, "2.48.1", "8d41e07cb3a95f26d1c0e4b7a3928f5c61de0b47", "20250305",
+            File.Exists(installer) ? installer : null);
     }
 
     /// <summary>One more commit on main, beyond the releases: it changes the SDK's patches or the launcher's sources when asked.</summary>
@@ -141,12 +128,15 @@ public static class StandIn
         public string Https => "https://127.0.0.1:" + HttpsPort;
     }
 
-    private static void WriteRelease(string dir, int webPort, int httpsPort, string tag, string commit,
+    /// <summary>The release <paramref name="state"/>'s Latest names; <paramref name="installer"/>, when given, is copied in as its installer.</summary>
+    private static void WriteRelease(string dir, State state, string commit,
         string mingitVersion, string sdkCommit, string llvmMingw, string? installer)
     {
+        var tag = state.Latest;
         var folder = Directory.CreateDirectory(Path.Combine(dir, "releases", tag)).FullName;
-        var https = "https://127.0.0.1:" + httpsPort;
+        var https = state.Https;
         var work = Path.Combine(dir, "work");
+        if (installer is not null) File.Copy(installer, Path.Combine(folder, InstallerName));
 
         var mingit = $"MinGit-{mingitVersion}-64-bit.zip";
         Zip(Path.Combine(folder, mingit),
@@ -189,7 +179,7 @@ public static class StandIn
             installer = installer is null ? null : new { asset = InstallerName, sha256 = Sha256(installer), size = new FileInfo(installer).Length },
         };
         File.WriteAllText(Path.Combine(folder, "release.json"), JsonSerializer.Serialize(release, Json));
-        new State(webPort, httpsPort, tag).Save(dir);
+        state.Save(dir);
     }
 
     private static string LauncherSource(int revision) =>
