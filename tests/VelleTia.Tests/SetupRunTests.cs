@@ -26,16 +26,6 @@ public class SetupRunTests
     private static void Shows(string screen, string pattern) =>
         Assert.True(Regex.IsMatch(screen, pattern), $"the screen doesn't show {pattern}:\n{screen}");
 
-    private static string Git(string repo, params string[] args)
-    {
-        var info = new ProcessStartInfo("git") { WorkingDirectory = repo, RedirectStandardOutput = true };
-        foreach (var arg in args) info.ArgumentList.Add(arg);
-        using var git = Process.Start(info)!;
-        var output = git.StandardOutput.ReadToEnd().Trim();
-        git.WaitForExit();
-        return output;
-    }
-
     [Fact]
     public void TheSetupCopiesGetsTheToolsAndSourceBuildsPreparesShadersAndOpensTheLauncher()
     {
@@ -55,8 +45,8 @@ public class SetupRunTests
         Assert.False(Directory.Exists(Path.Combine(install, "game-incoming")));
         Assert.True(File.Exists(Path.Combine(install, "tools", "mingit-2.47.1", "cmd", "git.exe")));
         Assert.True(File.Exists(Path.Combine(install, "downloads", release.SdkBundle.Asset)));
-        Assert.Equal(release.Commit, Git(repo, "rev-parse", "HEAD"));
-        Assert.Equal("v1.0.0", Git(repo, "describe", "--tags", "--exact-match"));
+        Assert.Equal(release.Commit, TestRepos.Git(repo, "rev-parse", "HEAD"));
+        Assert.Equal("v1.0.0", TestRepos.Git(repo, "describe", "--tags", "--exact-match"));
         Assert.Equal(new[] { "Game", "Source", "Tools" }, InstallRecord.Load(Path.Combine(install, "install.json"))!.StepsDone.Order());
         Assert.Equal(install, InstallRecord.Load(InstallRecord.PointerFile(run.AppDir))!.InstallRoot);
 
