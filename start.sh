@@ -12,10 +12,11 @@ for project in src stubs/github stubs/game; do dotnet build "$root/$project" -no
 github="$root/.run/github"
 standin=(dotnet "$root/stubs/github/bin/Debug/net10.0/StandInGitHub.dll")
 "${standin[@]}" write "$github" --game-bin "$root/stubs/game/bin/Debug/net10.0" --installer "$root/stubs/installer/welmelix-setup.exe"
+rm -f "$root/.run/serve.txt"  # the lines read below are this server's, not a previous run's
 "${standin[@]}" serve "$github" ${STANDIN_FAIL_DIRECT:+--fail-direct "$STANDIN_FAIL_DIRECT"} < /dev/null > "$root/.run/serve.txt" &
 server=$!
 trap 'kill $server 2> /dev/null' EXIT
-until grep -q '^ca=' "$root/.run/serve.txt"; do kill -0 $server; sleep 0.2; done
+until grep -qs '^ca=' "$root/.run/serve.txt"; do kill -0 $server; sleep 0.2; done
 web=$(sed -n 's/^web=//p' "$root/.run/serve.txt")
 export WELMELIX_GITHUB_WEB="${WELMELIX_GITHUB_WEB:-$web}" WELMELIX_GITHUB_API="${WELMELIX_GITHUB_API:-$web}"
 export SSL_CERT_FILE="$github/ca.pem" PATH="$root/stubs/bin:$PATH"
@@ -29,6 +30,16 @@ if [ "${1:-}" = --checkout ]; then
 fi
 status=0
 "$app/VelleTia" || status=$?
-# "Open the launcher" and a launcher's own update start the program again: the stand-in GitHub stays up meanwhile.
-while pgrep -f "^$app/VelleTia" > /dev/null; do sleep 1; done
+# "Open the launcher" and a launcher's own update start the program again, and "Move to the new launcher" starts it in
+# the setup's folder (LauncherUpdate.SetupFolder): the stand-in GitHub stays up while a launcher from either folder, or
+# the installer stand-in between one and the next, runs.
+launchers=("$(realpath -m "$app/VelleTia")" "$(realpath -m "${XDG_DATA_HOME:-$HOME/.local/share}/Programs/WELMELIX/VelleTia")")
+running() {
+  pgrep -f 'welmelix-setup\.exe' > /dev/null && return
+  for exe in /proc/[0-9]*/exe; do
+    case $(readlink "$exe" 2> /dev/null) in "${launchers[0]}" | "${launchers[1]}") return 0 ;; esac
+  done
+  return 1
+}
+while running; do sleep 1; done
 exit $status
