@@ -232,8 +232,8 @@ internal static class GameSettingsFile
             int valueEnd = Math.Min(statement.ValueEnd, text.Lines[statement.Last].Length);
             result[statement.Key] = statement.First == statement.Last
                 ? text.Lines[statement.First][statement.ValueCol..valueEnd]
-                : string.Join('\n', text.Lines.Skip(statement.First).Take(statement.Last - statement.First + 1))
-                      [statement.ValueCol..];
+                : string.Join('\n', text.Lines.Skip(statement.First).Take(statement.Last - statement.First)
+                      .Append(text.Lines[statement.Last][..valueEnd]))[statement.ValueCol..];
         }
         return result;
     }

@@ -69,7 +69,8 @@ internal static class SettingValues
     {
         bool b => b ? "true" : "false",
         long l => l.ToString(CultureInfo.InvariantCulture),
-        double d => d.ToString("R", CultureInfo.InvariantCulture),
+        // A whole value keeps a decimal point, so it reads back as a float.
+        double d => d.ToString("R", CultureInfo.InvariantCulture) is var text && double.IsInteger(d) && !text.Contains('E') ? text + ".0" : text,
         string s => Quote(s),
         _ => throw new ArgumentException("no TOML form for " + value.GetType().Name),
     };

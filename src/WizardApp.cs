@@ -61,6 +61,7 @@ internal sealed class WizardApp : Component
         var (offlineFolder, setOfflineFolder) = UseState(dev.Downloads);
         var (offlineOpen, setOfflineOpen) = UseState(false, false);
         var loadRef = UseRef(0);
+        var checkRef = UseRef(0);
 
         var (check, setCheck) = UseState<GameCheckResult?>(null);
         var (checking, setChecking) = UseState(false);
@@ -382,6 +383,7 @@ internal sealed class WizardApp : Component
             // This resolves the same way WelcomePage does, so a blank box means the default folder
             // here too.
             var install = Path.GetFullPath(string.IsNullOrWhiteSpace(installDir) ? DefaultFolder : installDir.Trim());
+            var mine = ++checkRef.Current;
             _ = Task.Run(() =>
             {
                 GameCheckResult result;
@@ -411,6 +413,8 @@ internal sealed class WizardApp : Component
                         "That can't be read: " + ex.Message, [], null, null);
                 }
 
+                // A check of a game chosen before the newest one is dropped.
+                if (mine != checkRef.Current) return;
                 setCheck(result);
                 setChecking(false);
             });

@@ -60,6 +60,7 @@ internal static class GameCopier
             // Data goes to a .part file and reaches its real name only after the size and hash
             // both match, so an interrupted copy never looks finished.
             var partial = target + ".part";
+            Directory.CreateDirectory(Path.GetDirectoryName(partial)!);
             using (var input = source.Open(from))
             using (var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
             {

@@ -59,9 +59,9 @@ internal sealed class FolderSource : GameSource
     {
         root = Path.GetFullPath(path);
         Describe = root;
-        // Only top-level files are listed. Skipping no attributes keeps hidden and system files,
+        // Files in subfolders are listed too. Skipping no attributes keeps hidden and system files,
         // and unreadable entries are passed over.
-        var options = new EnumerationOptions { RecurseSubdirectories = false, IgnoreInaccessible = true, AttributesToSkip = FileAttributes.None };
+        var options = new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = FileAttributes.None };
         foreach (var info in new DirectoryInfo(root).EnumerateFiles("*", options))
         {
             // Backslashes become slashes so folder paths read like disc paths.

@@ -232,6 +232,9 @@ internal static class UpdateEngine
         {
             try
             {
+                // The options may be what failed: they are written again when they don't name the bundle.
+                if (pending.BundleAsset is { } asset && pending.BundleSha256 is { } sha && BundleInUse(layout) != sha.ToLowerInvariant())
+                    WriteOptions(layout, asset, sha);
                 ActivateTools(layout, pending.Tools ?? [], _ => { }, CancellationToken.None);
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)

@@ -16,7 +16,9 @@ public class GameCopierTests
         using var temp = new TempFolder();
         var game = temp.Sub("game");
         var files = new List<GameFileInfo>();
-        foreach (var name in new[] { "a.bin", "b.bin", "c.bin" })
+        // A file in a subfolder is listed, and copied into its folder.
+        Directory.CreateDirectory(Path.Combine(game, "data"));
+        foreach (var name in new[] { "a.bin", "b.bin", "c.bin", "data/d.bin" })
         {
             var bytes = RandomNumberGenerator.GetBytes(5000);
             File.WriteAllBytes(Path.Combine(game, name), bytes);

@@ -36,6 +36,9 @@ public class LauncherTests
 
         Assert.Contains("Resolution: ‹2× (1440p)›", run.Send("choose Resolution 1"));
         Assert.Equal("# mine\nvsync = false # off\nresolution_scale = 2\n", File.ReadAllText(toml).ReplaceLineEndings("\n"));
+        // A whole number of a floating setting keeps its decimal point.
+        run.Send("choose Left stick dead zone 1");
+        Assert.EndsWith("resolution_scale = 2\nwelmelix_left_stick_deadzone = 5.0\n", File.ReadAllText(toml).ReplaceLineEndings("\n"));
         var advanced = run.Send("expand Advanced");
         Assert.Contains("More welmelix.exe options: «--log_file=run.log»", advanced);
         Assert.Contains("[x] Check for updates when the launcher opens", advanced);

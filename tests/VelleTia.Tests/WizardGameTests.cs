@@ -55,4 +55,30 @@ public class WizardGameTests
         Assert.Contains("Chosen: " + Path.Combine(install, "game.iso"), screen);
         Assert.DoesNotContain("picker:", screen);
     }
+
+    [Fact]
+    public void AGameCheckThatEndsAfterANewerOneLeavesTheNewerVerdict()
+    {
+        using var temp = new TempFolder();
+        using var github = new GitHubRun(temp.Path);
+        // A folder whose default.xex is a pipe: its check waits until something is written into it.
+        var slow = temp.Sub("slow");
+        var xex = Path.Combine(slow, "default.xex");
+        System.Diagnostics.Process.Start("mkfifo", [xex]).WaitForExit();
+        using var run = new ProgramRun(temp.Path, github.Environment);
+        run.Wait("Release v1.0.0");
+        run.Send("click Next");
+
+        Assert.Contains("Checking your game", run.Send("drop " + slow));
+        run.Send("click Choose another");
+        run.Send("click Choose the disc image…");
+        run.Send("pick " + Path.Combine(github.Dir, "game.iso"));
+        run.Wait("All 4 files are there");
+
+        File.WriteAllText(xex, "not a program");
+        Thread.Sleep(2000);
+        var screen = run.Send("show");
+        Assert.Contains("(Success) Complete Edition: All 4 files are there", screen);
+        Assert.Contains("[Start]", screen);
+    }
 }
