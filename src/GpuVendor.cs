@@ -1,3 +1,5 @@
+using System.Collections.ObjectModel;
+
 namespace VelleTia;
 
 /// <summary>
@@ -12,7 +14,7 @@ internal static class GpuVendor
 
 		seen.AddRange(DisplayDrivers.List().Select(adapter => adapter.Vendor));
 
-		return new Built<uint>(seen);
+		return new ReadOnlyCollection<uint>(seen);
 	});
 
 	/// <summary>
