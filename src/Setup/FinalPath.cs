@@ -23,7 +23,7 @@ internal static class FinalPath
         {
             // Access 0 reads attributes only; the backup-semantics flag is what lets CreateFileW
             // open a directory, so without it every folder would come back invalid.
-            using var handle = CreateFileW(path, 0, ShareAll, 0, OpenExisting, BackupSemantics, 0);   // attributes only
+            using var handle = CreateFileW(path, 0, ShareAll, 0, OpenExisting, BackupSemantics, 0);
             if (handle.IsInvalid) return null;
             var buffer = new StringBuilder(512);
             var length = GetFinalPathNameByHandleW(handle, buffer, (uint)buffer.Capacity, 0);

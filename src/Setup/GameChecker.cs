@@ -66,7 +66,7 @@ internal static class GameChecker
             .Select(f => new FileCheck(f.Path, f.Size, byName.TryGetValue(f.Path, out var have) ? have.Size : null, f.Optional))
             .ToList();
 
-        if (!byName.TryGetValue("default.xex", out var xex))
+        if (!byName.TryGetValue(GameFingerprint.XexName, out var xex))
         {
             return NotAGame(
                 source.IsFolder
@@ -127,9 +127,9 @@ internal static class GameChecker
         if (headInfo.VersionText != expected.XexVersion)
         {
             return new GameCheckResult(GameVerdict.AnotherRelease,
-                $"This is another release of Midnight Club: Los Angeles",
+                "This is another release of Midnight Club: Los Angeles",
                 $"Its program is version {headInfo.VersionText}; this installer supports the {expected.Title}, version {expected.XexVersion}. " +
-                $"A different region's disc or a title update has a different program, and the recompiled game would not match it.",
+                "A different region's disc or a title update has a different program, and the recompiled game would not match it.",
                 files, headInfo.TitleIdText, headInfo.VersionText);
         }
         if (!string.Equals(hash, expected.Xex.Sha256, StringComparison.OrdinalIgnoreCase))

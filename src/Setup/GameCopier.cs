@@ -46,7 +46,6 @@ internal static class GameCopier
             if (ledger.TryGetValue(file.Path, out var copied) && copied == file.Sha256
                 && File.Exists(target) && new FileInfo(target).Length == file.Size)
             {
-                // Remembered from an earlier try, and still the same size.
                 done += file.Size;
                 progress.Report(new CopyProgress(done, total, file.Path));
                 continue;
@@ -168,7 +167,6 @@ internal static class GameCopier
             // content is not compared.
             if (File.Exists(to) && new FileInfo(to).Length == file.Size)
             {
-                // The right copy is there already, so the duplicate is removed.
                 Retry.Io(() => File.Delete(from));
                 continue;
             }
@@ -248,7 +246,7 @@ internal static class SafeFolder
             if (entry.Attributes.HasFlag(FileAttributes.ReparsePoint))
             {
                 // A link inside never has its target followed; only the link goes.
-                if (entry is DirectoryInfo childLink) childLink.Delete(); else entry.Delete();
+                entry.Delete();
                 continue;
             }
             if (entry is DirectoryInfo child)

@@ -23,8 +23,7 @@ internal sealed record InstallLayout(string Root)
     public const string RecordName = "install.json";
 
     /// <summary>
-    /// Kept and removed as a unit like the other owned folders; the name also appears in
-    /// OwnedNames, so rename both together.
+    /// Kept and removed as a unit like the other owned folders.
     /// </summary>
     public const string KeptFolder = "kept";
 

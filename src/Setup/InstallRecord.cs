@@ -164,5 +164,5 @@ internal sealed record InstallRecord
 
     /// <summary>Where <c>install.json</c> sits next to the exe.</summary>
     public static string PointerFile(string exeDirectory) =>
-        Path.Combine(exeDirectory, "install.json");
+        Path.Combine(exeDirectory, InstallLayout.RecordName);
 }

@@ -387,7 +387,7 @@ internal static class Retry
   internal static readonly TimeSpan Patience = TimeSpan.FromSeconds(10);
 
   /// <summary>Whether a failed file operation is worth trying again: not for a missing path or a full disk.</summary>
-  private static bool Worth(Exception ex) => ex is not (FileNotFoundException or DirectoryNotFoundException or PathTooLongException) && ex switch
+  private static bool WorthRetrying(Exception ex) => ex is not (FileNotFoundException or DirectoryNotFoundException or PathTooLongException) && ex switch
   {
     IOException io when io.HResult is unchecked((int)0x80070027) or unchecked((int)0x80070070) => false,  // the disk is full — that won't heal
     IOException => true,
@@ -410,7 +410,7 @@ internal static class Retry
         action();
         return;
       }
-      catch (Exception ex) when (Worth(ex) && DateTime.UtcNow < until)
+      catch (Exception ex) when (WorthRetrying(ex) && DateTime.UtcNow < until)
       {
         // WaitOne returns true only when ct is cancelled, so the wait ends early and the
         // cancellation is thrown. A timeout returns false, and the action is tried again.
@@ -452,7 +452,7 @@ internal static class Retry
         await action();
         return;
       }
-      catch (Exception ex) when (Worth(ex) && DateTime.UtcNow < until)
+      catch (Exception ex) when (WorthRetrying(ex) && DateTime.UtcNow < until)
       {
         // Task.Delay throws when ct is cancelled, so cancellation ends the retries straight away.
         await Task.Delay(wait, ct);

@@ -82,7 +82,7 @@ sealed partial class SetupEngine
 
         try
         {
-            if (!Verified.Is(Path.Combine(layout.GameDir, "default.xex"), fingerprint.Xex.Size, fingerprint.Xex.Sha256))
+            if (!Verified.Is(Path.Combine(layout.GameDir, GameFingerprint.XexName), fingerprint.Xex.Size, fingerprint.Xex.Sha256))
             {
                 return null;
             }

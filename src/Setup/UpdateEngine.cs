@@ -99,7 +99,7 @@ internal static class UpdateEngine
                 progress.Report($"Downloading {name}");
                 var archive = Path.Combine(layout.Downloads, Path.GetFileName(new Uri(tool.Url).AbsolutePath));
                 await Verified.FetchAsync(name, archive, tool.Size, tool.Sha256,
-                    (dest, p, token) => FetchTool(source, tool, dest, p, token),
+                    (dest, p, token) => FetchToolAsync(source, tool, dest, p, token),
                     new Progress<long>(_ => { }), log, ct);
             }
 
@@ -113,13 +113,13 @@ internal static class UpdateEngine
             {
                 var tool = release.Tools[name];
                 progress.Report($"Unpacking {name}");
-                var archive = Path.GetFileName(new Uri(tool.Url).AbsolutePath);
+                var archiveName = Path.GetFileName(new Uri(tool.Url).AbsolutePath);
                 var staging = await ToolInstaller.InstallAsync(layout.Tools, name, tool.Version,
-                    Path.Combine(layout.Downloads, archive), tool.Sha256, log, new Progress<(int, int)>(),
+                    Path.Combine(layout.Downloads, archiveName), tool.Sha256, log, new Progress<(int, int)>(),
                     ct, false);
                 // Only the staging folder's name is kept, so the record holds plain names that
                 // ActivateTools can check.
-                staged.Add(new PendingTool(name, Path.GetFileName(staging), tool.Sha256, archive));
+                staged.Add(new PendingTool(name, Path.GetFileName(staging), tool.Sha256, archiveName));
             }
 
             // Both of these are read from the install as it is still built, so
@@ -241,7 +241,7 @@ internal static class UpdateEngine
             {
                 // Returning here skips settling the record, so Pending stays set and the next
                 // start repairs it.
-                return; // the record keeps the update for the next start
+                return;
             }
         }
 
@@ -417,8 +417,7 @@ internal static class UpdateEngine
         var folders = ToolInstaller.Superseded(layout.Tools);
         if (folders.Count == 0) return;
 
-        var folderChanged = BuildFolderUses(layout, folders);
-        if (folderChanged)
+        if (BuildFolderUses(layout, folders))
         {
             // The cache names the tools that were in use and would stop the
             // build from picking up the new ones.
@@ -665,7 +664,7 @@ internal static class UpdateEngine
 
     #region Downloads
 
-    private static Task FetchTool(ReleaseSource source, ReleaseTool tool, string destination,
+    private static Task FetchToolAsync(ReleaseSource source, ReleaseTool tool, string destination,
         IProgress<long> progress, CancellationToken ct)
     {
         // A local release folder is tried first, at its top and in tools/.

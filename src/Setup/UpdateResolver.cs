@@ -23,12 +23,12 @@ internal static class UpdateResolver
 
         if (channel == "main")
         {
-            const string mainRef = "refs/heads/main:refs/remotes/origin/main";
+            const string mainRefspec = "refs/heads/main:refs/remotes/origin/main";
             // The leading + lets the fetch overwrite the remote-tracking ref even when main was
             // force-pushed.
-            var main = await RunGit(repo, "fetch", "--quiet", "--no-tags", "origin", $"+{mainRef}");
-            if (main.ExitCode != 0)
-                throw new SetupException("Couldn't get the latest changes from GitHub: " + FirstLine(main),
+            var mainFetch = await RunGit(repo, "fetch", "--quiet", "--no-tags", "origin", $"+{mainRefspec}");
+            if (mainFetch.ExitCode != 0)
+                throw new SetupException("Couldn't get the latest changes from GitHub: " + FirstLine(mainFetch),
                     null, null);
             // A failed rev-parse leaves this empty; the move then fails on it rather than here.
             var mainCommit = (await RunGit(repo, "rev-parse", "--verify", "refs/remotes/origin/main")).Output.Trim();
@@ -37,11 +37,11 @@ internal static class UpdateResolver
 
         var source = ReleaseSource.FromOverride(DevOptions.Current.ReleaseSource);
         var info = await source.LoadAsync(ct, null);
-        var special = "refs/tags/" + info.Tag;
+        var tagRef = "refs/tags/" + info.Tag;
 
         // Only this one tag is fetched, with + so a tag that was moved upstream replaces the local
         // one and the check below sees it.
-        var fetchResult = await RunGit(repo, "fetch", "--quiet", "--no-tags", "origin", $"+{special}:{special}");
+        var fetchResult = await RunGit(repo, "fetch", "--quiet", "--no-tags", "origin", $"+{tagRef}:{tagRef}");
         if (fetchResult.ExitCode != 0)
             throw new SetupException(
                 "Couldn't get release " + info.Tag + " from GitHub: " + FirstLine(fetchResult), null, null);

@@ -28,7 +28,7 @@ internal sealed record XexInfo(uint TitleId, uint Version)
             if (key != Xex2OptExecutionInfo) continue;
             // The value is an offset, and 16 bytes from it must have been read, since the version
             // sits at +4 and the title ID at +12.
-            if (value + 16UL > (ulong)head.Length) return null;          // past what was read
+            if (value + 16UL > (ulong)head.Length) return null;
             return new XexInfo(BinaryPrimitives.ReadUInt32BigEndian(head[((int)value + 12)..]), BinaryPrimitives.ReadUInt32BigEndian(head[((int)value + 4)..]));
         }
         return null;
