@@ -206,10 +206,10 @@ static class DisplayDrivers
                         if ((desc.Flags & 2) != 0) continue; // 2 = DXGI_ADAPTER_FLAG_SOFTWARE
                         // A failed version query skips the adapter rather than listing it without
                         // a driver version.
-                        if (adapter.CheckInterfaceSupport(ref iidCoreFeatures, out long driver) < 0) continue; // the user-mode driver version
+                        if (adapter.CheckInterfaceSupport(ref iidCoreFeatures, out long umdVersion) < 0) continue; // the user-mode driver version
                         // The UMD version packs four 16-bit fields, most significant first; for
                         // example 0x001F0000_00650001 formats as 31.0.101.1.
-                        uint high = (uint)(driver >> 32), low = (uint)driver;
+                        uint high = (uint)(umdVersion >> 32), low = (uint)umdVersion;
                         result.Add(new Adapter(desc.Description, desc.VendorId, desc.DeviceId,
                             $"{high >> 16}.{high & 0xffff}.{low >> 16}.{low & 0xffff}"));
                     }

@@ -51,7 +51,7 @@ internal sealed record DisplayHdr(bool HdrOn, float PeakNits, float SdrWhiteNits
 	/// value.
 	/// </summary>
 	private static IntPtr MonitorFromPoint(int x, int y, int flags) =>
-		MonitorFromPoint(unchecked((long)((uint)x | ((long)y << 32))), flags);
+		MonitorFromPoint(unchecked((uint)x | ((long)y << 32)), flags);
 
 	// COM methods come off a vtable; index 0 is QueryInterface, 7 is EnumOutputs, 12 is
 	// EnumAdapters1, and 27 is IDXGIOutput6's GetDesc1.
@@ -75,13 +75,13 @@ internal sealed record DisplayHdr(bool HdrOn, float PeakNits, float SdrWhiteNits
 	/// the pointer size.
 	/// </summary>
 	private static T Method<T>(IntPtr self, int index) where T : Delegate =>
-		Marshal.GetDelegateForFunctionPointer<T>(Marshal.ReadIntPtr(Marshal.ReadIntPtr(self), index * IntPtr.Size))!;
+		Marshal.GetDelegateForFunctionPointer<T>(Marshal.ReadIntPtr(Marshal.ReadIntPtr(self), index * IntPtr.Size));
 
 	private static Desc1? OutputDesc1(IntPtr monitor)
 	{
-		var idx1 = new Guid("770aae78-f26f-4dba-a829-253c83d1b387"); // IDXGIFactory1
-		var idx6 = new Guid("068346e8-aaec-4b84-add7-137f513f77a1"); // IDXGIOutput6
-		if (CreateDXGIFactory1(ref idx1, out var factory) < 0) return null;
+		var iidFactory1 = new Guid("770aae78-f26f-4dba-a829-253c83d1b387"); // IDXGIFactory1
+		var iidOutput6 = new Guid("068346e8-aaec-4b84-add7-137f513f77a1"); // IDXGIOutput6
+		if (CreateDXGIFactory1(ref iidFactory1, out var factory) < 0) return null;
 		// Reused for every output's GetDesc1. It is larger than the offsets read below, up to 140
 		// plus 4.
 		var buf = Marshal.AllocHGlobal(256);
@@ -101,7 +101,7 @@ internal sealed record DisplayHdr(bool HdrOn, float PeakNits, float SdrWhiteNits
 						{
 							// Outputs without IDXGIOutput6 are skipped. Each interface taken is
 							// released in its own finally, even on continue or return.
-							if (Method<QueryInterfaceDelegate>(output, 0)(output, ref idx6, out var out6) < 0) continue;
+							if (Method<QueryInterfaceDelegate>(output, 0)(output, ref iidOutput6, out var out6) < 0) continue;
 							try
 							{
 								if (Method<GetDescDelegate>(out6, 27)(out6, buf) < 0) continue;
@@ -145,13 +145,13 @@ internal sealed record DisplayHdr(bool HdrOn, float PeakNits, float SdrWhiteNits
 			return 0;
 		for (var i = 0; i < pathCount; i++)
 		{
-			var pathPacket = Header(DISPLAYCONFIG_DEVICE_INFO_GET_SOURCE_NAME, 84, paths, i * 72);
-			if (DisplayConfigGetDeviceInfo(pathPacket) != 0) continue;
+			var sourceName = DeviceInfoPacket(DISPLAYCONFIG_DEVICE_INFO_GET_SOURCE_NAME, 84, paths, i * 72);
+			if (DisplayConfigGetDeviceInfo(sourceName) != 0) continue;
 			// viewGdiDeviceName follows the 20-byte header; the path's targetInfo starts at 20.
-			if (!string.Equals(Encoding.Unicode.GetString(pathPacket, 20, 64).TrimEnd('\0'), deviceName,
+			if (!string.Equals(Encoding.Unicode.GetString(sourceName, 20, 64).TrimEnd('\0'), deviceName,
 				StringComparison.OrdinalIgnoreCase))
 				continue;
-			var sdrWhite = Header(DISPLAYCONFIG_DEVICE_INFO_GET_SDR_WHITE_LEVEL, 24, paths, i * 72 + 20);
+			var sdrWhite = DeviceInfoPacket(DISPLAYCONFIG_DEVICE_INFO_GET_SDR_WHITE_LEVEL, 24, paths, i * 72 + 20);
 			if (DisplayConfigGetDeviceInfo(sdrWhite) != 0) return 0;
 			// Example: a raw value of 2500 gives 2500 × 80 / 1000 = 200 nits.
 			return BitConverter.ToUInt32(sdrWhite, 20) * 80f / 1000; // 1000 units = 80 nits
@@ -159,7 +159,7 @@ internal sealed record DisplayHdr(bool HdrOn, float PeakNits, float SdrWhiteNits
 		return 0;
 	}
 
-	private static byte[] Header(int type, int size, byte[] paths, int offset)
+	private static byte[] DeviceInfoPacket(int type, int size, byte[] paths, int offset)
 	{
 		var bytes = new byte[size];
 		BitConverter.GetBytes(type).CopyTo(bytes, 0);

@@ -19,35 +19,35 @@ internal static class HappyEyeballs
 
   public static List<IPAddress>Order(IEnumerable<IPAddress>addresses,bool allowIPv6)
   {
-  List<IPAddress>c=new List<IPAddress>();
+  List<IPAddress>unique=new List<IPAddress>();
   foreach(IPAddress a in addresses)
   {
   // Mapped IPv4 addresses are unwrapped so they match and deduplicate with their plain IPv4 form.
-  IPAddress b=a.IsIPv4MappedToIPv6?a.MapToIPv4():a;
-  if(b.AddressFamily==AddressFamily.InterNetworkV6&&!allowIPv6)
+  IPAddress address=a.IsIPv4MappedToIPv6?a.MapToIPv4():a;
+  if(address.AddressFamily==AddressFamily.InterNetworkV6&&!allowIPv6)
   continue;
   // Only IPv4 and IPv6 can be passed to a TCP socket here.
-  if((b.AddressFamily!=AddressFamily.InterNetwork)&&(b.AddressFamily!=AddressFamily.InterNetworkV6))
+  if((address.AddressFamily!=AddressFamily.InterNetwork)&&(address.AddressFamily!=AddressFamily.InterNetworkV6))
   continue;
-  if(!c.Contains(b))
-  c.Add(b);
+  if(!unique.Contains(address))
+  unique.Add(address);
   }
-  if(c.Count==0)
-  return c;
+  if(unique.Count==0)
+  return unique;
   // Alternate families, starting with the family of the first address. For example, v6a, v6b, v4a
   // becomes v6a, v4a, v6b.
-  AddressFamily d=c[0].AddressFamily;
-  List<IPAddress>e=c.Where(a=>a.AddressFamily==d).ToList();
-  List<IPAddress>f=c.Where(a=>a.AddressFamily!=d).ToList();
-  List<IPAddress>g=new List<IPAddress>(c.Count);
-  for(int i=0;i<Math.Max(e.Count,f.Count);i++)
+  AddressFamily firstFamily=unique[0].AddressFamily;
+  List<IPAddress>sameFamily=unique.Where(a=>a.AddressFamily==firstFamily).ToList();
+  List<IPAddress>otherFamily=unique.Where(a=>a.AddressFamily!=firstFamily).ToList();
+  List<IPAddress>ordered=new List<IPAddress>(unique.Count);
+  for(int i=0;i<Math.Max(sameFamily.Count,otherFamily.Count);i++)
   {
-  if(i<e.Count)
-  g.Add(e[i]);
-  if(i<f.Count)
-  g.Add(f[i]);
+  if(i<sameFamily.Count)
+  ordered.Add(sameFamily[i]);
+  if(i<otherFamily.Count)
+  ordered.Add(otherFamily[i]);
   }
-  return g;
+  return ordered;
   }
 
   public static string Describe(IPAddress address)
@@ -94,7 +94,7 @@ internal static class HappyEyeballs
 
   public static async Task<ConnectedSocket>ConnectAsync(string host,IReadOnlyList<IPAddress>addresses,int port,CancellationToken ct,NetOperation?op=null,TimeSpan?attemptDelay=null,TimeSpan?budget=null,ConnectOne?connect=null,bool?allowIPv6=null)
   {
-  ConnectOne c=connect??ConnectSocketAsync;
+  ConnectOne connectOne=connect??ConnectSocketAsync;
   TimeSpan delay=attemptDelay??AttemptDelay;
   TimeSpan limit=budget??ConnectBudget;
   List<IPAddress>order=Order(addresses,allowIPv6??Socket.OSSupportsIPv6);
@@ -124,7 +124,7 @@ internal static class HappyEyeballs
   long started=stopwatch.ElapsedMilliseconds;
   op?.Log("connect "+Describe(address)+" port "+port+": started at "+started+" ms");
   CancellationToken token=work.Token;
-  attempts.Add(new Attempt(address,Task.Run(()=>c(address,port,token)),started));
+  attempts.Add(new Attempt(address,Task.Run(()=>connectOne(address,port,token)),started));
   // No timer after the last address, so the wait below ends only when an attempt finishes.
   timer=next<order.Count?Task.Delay(delay,work.Token):null;
   }
@@ -182,7 +182,7 @@ internal static class HappyEyeballs
   throw new ConnectFailure(NetStage.Connect,host,port,string.Join("; ",all));
   }
 
-  public static async Task<IPAddress[]>ResolveAsync(string host,int port,NetOperation op,CancellationToken ct,TimeSpan?budget=null,Func<string,CancellationToken,Task<IPAddress[]>>?resolver=null)
+  public static async Task<IPAddress[]>ResolveAsync(string host,int port,NetOperation? op,CancellationToken ct,TimeSpan?budget=null,Func<string,CancellationToken,Task<IPAddress[]>>?resolver=null)
   {
   // A literal address skips the lookup and its budget.
   if(IPAddress.TryParse(host,out IPAddress? literal))
@@ -210,7 +210,7 @@ internal static class HappyEyeballs
     SocketError.HostNotFound=>"no such name",
     SocketError.TryAgain=>"the DNS server didn't answer",
     SocketError.NoData=>"the name has no addresses",
-    _=>""+ex.SocketErrorCode
+    _=>ex.SocketErrorCode.ToString()
     };
   op?.Log("DNS "+host+": failed after "+stopwatch.ElapsedMilliseconds+" ms: "+why+" ("+ex.SocketErrorCode+", "+ex.NativeErrorCode+")");
   throw new ConnectFailure(NetStage.Lookup,host,port,why,ex);
@@ -233,7 +233,7 @@ internal static class HappyEyeballs
   string host=context.DnsEndPoint.Host;
   int port=context.DnsEndPoint.Port;
   if(op!=null)op.Stage=NetStage.Lookup;
-  IPAddress[] addresses=await ResolveAsync(host,port,op!,ct,resolver:ResolverOverride).ConfigureAwait(false);
+  IPAddress[] addresses=await ResolveAsync(host,port,op,ct,resolver:ResolverOverride).ConfigureAwait(false);
   if(op!=null)op.Stage=NetStage.Connect;
   // With a connector override, IPv6 addresses are kept whatever the OS supports.
   ConnectedSocket connected=await ConnectAsync(host,addresses,port,ct,op,connect:ConnectorOverride,allowIPv6:ConnectorOverride!=null?true:null).ConfigureAwait(false);

@@ -27,7 +27,6 @@ internal sealed class NetOperation
     {
         What = what;
         Started = DateTime.Now;
-        currentAuthority = "";
     }
 
     public string What { get; }
@@ -160,10 +159,10 @@ internal sealed class NetOperation
             for (var ex = failure; ex is not null; ex = ex.InnerException)
                 sb.AppendLine($"  {ex.GetType().Name}: {ex.Message}");
             // Each extra failure gets its own heading and full inner chain.
-            foreach (var add in (failure as NetworkFailure)?.Also ?? [])
+            foreach (var also in (failure as NetworkFailure)?.Also ?? [])
             {
                 sb.AppendLine("also failed:");
-                for (var ex = add; ex is not null; ex = ex.InnerException)
+                for (var ex = also; ex is not null; ex = ex.InnerException)
                     sb.AppendLine($"  {ex.GetType().Name}: {ex.Message}");
             }
         }

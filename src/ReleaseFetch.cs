@@ -89,25 +89,25 @@ internal static class ReleaseFetch
             op.Log("route 2 failed: " + apiFailure.Plain);
             // The rate-limit text names the local time the limit resets, when the API gave one,
             // otherwise just that the limit is used up.
-            string catcher = apiFailure.RateLimited
+            string apiNote = apiFailure.RateLimited
                 ? " Asking GitHub's API instead didn't work either: its limit of requests for this address is used up"
                   + (apiFailure.RetryAt is { } at ? $" until {at.ToLocalTime():HH:mm}" : "") + "."
                 : $" Asking GitHub's API instead didn't work either ({NetText.StageName(apiFailure.Stage)}, {apiFailure.Host}).";
             // The combined failure keeps the direct road's stage, status, host and hop and is
             // marked not retriable. The API failure rides along in Also.
-            var both = new NetworkFailure(direct!.Plain + catcher, direct.Stage, op, direct, direct.StatusCode, false)
+            var both = new NetworkFailure(direct!.Plain + apiNote, direct.Stage, op, direct, direct.StatusCode, false)
             { Host = direct.Host, Hop = direct.Hop, Also = new List<Exception> { apiFailure } };
             throw both;
         }
     }
 
     private static async Task<string> GetTextAsync(string url, NetOperation op, ReleaseEndpoints endpoints,
-        TimeSpan answer, Timing timing, Action<HttpRequestMessage>? configure, CancellationToken ct)
+        TimeSpan answerTimeout, Timing timing, Action<HttpRequestMessage>? configure, CancellationToken ct)
     {
         var request = new NetRequest
         {
             Client = timing.Client,
-            AnswerTimeout = answer,
+            AnswerTimeout = answerTimeout,
             AllowPlainHttp = endpoints.AllowPlainHttp,
             Configure = configure,
         };

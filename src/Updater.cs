@@ -137,7 +137,7 @@ internal static class NetText
         };
     }
 
-    private static string Capital(string text)
+    internal static string Capital(string text)
         => text.Length == 0 ? text : char.ToUpperInvariant(text[0]) + text[1..];
 }
 
@@ -318,11 +318,11 @@ internal static class NetClient
         List<Exception> chain = Chain(ex).ToList();
 
         // Only the first ConnectFailure found, outermost first, is used.
-        List<ConnectFailure> dns = [.. chain.OfType<ConnectFailure>()];
+        List<ConnectFailure> connectFailures = [.. chain.OfType<ConnectFailure>()];
 
         // A ConnectFailure anywhere in the chain takes priority over every other test. It carries
         // its own stage and host, and a host other than the operation's is reported as the proxy.
-        if (dns.FirstOrDefault() is ConnectFailure failure)
+        if (connectFailures.FirstOrDefault() is ConnectFailure failure)
             return new NetworkFailure(
                 NetText.Failed(failure.Stage, failure.Host, hop, failure.Reason,
                     proxy: !string.Equals(failure.Host, host, StringComparison.OrdinalIgnoreCase)),
@@ -402,9 +402,6 @@ internal static class NetClient
         string host = op.Host;
         int hop = op.DownloadHop;
 
-        static string Capital(string text)
-            => text.Length == 0 ? text : char.ToUpperInvariant(text[0]) + text[1..];
-
         // A 403 or 429 carrying a spent X-RateLimit-Remaining or a
         // Retry-After is the limit being used up, and says when it lets
         // this address ask again. Other 403's are something else, and
@@ -431,7 +428,7 @@ internal static class NetClient
             op.Log($"{(int)status}: GitHub's rate limit for this address is used up"
                 + (when.HasValue ? $" until {when.Value.ToLocalTime():HH:mm:ss}" : ""));
             return new NetworkFailure(
-                Capital(host) + " refused the request because this internet address has used up its limit of requests (GitHub allows 60 an hour without signing in)."
+                NetText.Capital(host) + " refused the request because this internet address has used up its limit of requests (GitHub allows 60 an hour without signing in)."
                 + wait,
                 NetStage.Status, op, status: status) { RateLimited = true, RetryAt = when };
         }
