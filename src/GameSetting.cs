@@ -93,10 +93,10 @@ internal sealed record LevelSetting
     /// <summary>The value stored in <c>welmelix.toml</c>, or 0 when it's unset or not a positive finite number.</summary>
     public double Value(IReadOnlyDictionary<string, string> file)
     {
-        if (!file.TryGetValue(Key, out var json)) return 0;
+        if (!file.TryGetValue(Key, out var raw)) return 0;
         // Integer and fractional values are both accepted; strings, booleans and anything else
         // read as 0.
-        double v = SettingValues.Parse(json) switch { long n => n, double d => d, _ => 0 };
+        double v = SettingValues.Parse(raw) switch { long n => n, double d => d, _ => 0 };
         return v > 0 && double.IsFinite(v) ? v : 0;
     }
 

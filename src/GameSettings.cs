@@ -301,10 +301,10 @@ static class GameSettings
             && SettingValues.Same(SettingValues.Parse(value), "vulkan");
         // The answer depends only on the file's presence in Paths.BuildDir, so a missing or
         // renamed DLL hides the FSR choices even when the game itself could run them.
-        var built = vulkan ? "amd_fidelityfx_vk.dll" : "amd_fidelityfx_dx12.dll";
+        var runtimeDll = vulkan ? "amd_fidelityfx_vk.dll" : "amd_fidelityfx_dx12.dll";
         // This check goes to the disk every time, and it is reached from Offered and
         // FrameGenerationOn each time a row is built or checked.
-        return File.Exists(Path.Combine(Paths.BuildDir, built));
+        return File.Exists(Path.Combine(Paths.BuildDir, runtimeDll));
     }
 
     /// <summary>welmelix_upscaling: FSR 3.1 upscaling of the 3D scene, only with FSR anti-aliasing.</summary>

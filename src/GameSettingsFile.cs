@@ -158,13 +158,13 @@ internal static class GameSettingsFile
             }
             else
             {
-                int start = pos;
-                while (start < line.Length
-                       && (char.IsAsciiLetterOrDigit(line[start]) || line[start] is '-' or '_'))
-                    start++;
-                if (start == pos) return false;
-                builder.Append(line, pos, start - pos);
-                pos = start;
+                int keyEnd = pos;
+                while (keyEnd < line.Length
+                       && (char.IsAsciiLetterOrDigit(line[keyEnd]) || line[keyEnd] is '-' or '_'))
+                    keyEnd++;
+                if (keyEnd == pos) return false;
+                builder.Append(line, pos, keyEnd - pos);
+                pos = keyEnd;
             }
             while (pos < line.Length && (line[pos] == '\t' || line[pos] == ' ')) pos++;
             // A key made of dotted parts is recorded as one string, for example `a.b`, which never
@@ -348,11 +348,10 @@ internal static class GameSettingsFile
     {
         // The process id in the temporary file's name keeps two launchers from writing to the same
         // temporary file.
-        string secondary = $"{path}.launcher-{Environment.ProcessId}.tmp";
+        string temporary = $"{path}.launcher-{Environment.ProcessId}.tmp";
         try
         {
-            // Flushed to disk before the move.
-            using (FileStream stream = new(secondary, FileMode.Create, FileAccess.Write, FileShare.None))
+            using (FileStream stream = new(temporary, FileMode.Create, FileAccess.Write, FileShare.None))
             {
                 stream.Write(bytes);
                 // The bytes reach the disk before the move, so the renamed file is never missing
@@ -360,13 +359,13 @@ internal static class GameSettingsFile
                 stream.Flush(flushToDisk: true);
             }
             // The move replaces the existing file in one step.
-            File.Move(secondary, path, overwrite: true);
+            File.Move(temporary, path, overwrite: true);
         }
         catch
         {
             // The temporary file is removed on any failure, and the original exception is
             // rethrown.
-            try { File.Delete(secondary); }
+            try { File.Delete(temporary); }
             catch (IOException) { } // the primary error is what matters
             throw;
         }

@@ -12,8 +12,8 @@ class Program
         // Launch partner's readiness marker. Written once the window has been
         // open for five seconds, so a launch that crashes early never reports
         // success.
-        var swapMarker = Environment.GetEnvironmentVariable("WELMELIX_READY_FILE");
-        if (!string.IsNullOrEmpty(swapMarker))
+        var readyFile = Environment.GetEnvironmentVariable("WELMELIX_READY_FILE");
+        if (!string.IsNullOrEmpty(readyFile))
         {
             // Removing the variable from this process keeps any process it starts later from
             // inheriting the path and writing the marker on its behalf.
@@ -35,7 +35,7 @@ class Program
                 {
                     try
                     {
-                        File.WriteAllText(swapMarker, "started");
+                        File.WriteAllText(readyFile, "started");
                     }
                     catch (Exception exception) when (
                         exception is IOException or UnauthorizedAccessException)

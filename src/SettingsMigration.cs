@@ -9,15 +9,15 @@ namespace VelleTia;
 internal static partial class SettingsMigration {
     // Old welmelix.toml arrays the values below index into.
     private static readonly object?[] OldDisplay = [null, true, false];
-    private static readonly object?[] OldResolution = [(long)1, (long)2, (long)3];
+    private static readonly object?[] OldResolution = [1L, 2L, 3L];
     private static readonly object?[] OldFps =
-        [null, (long)30, (long)40, (long)45, (long)50, (long)60, (long)120, (long)0];
-    private static readonly object?[] OldFpsList0 = [null, (long)30, (long)60, (long)120, (long)0];
+        [null, 30L, 40L, 45L, 50L, 60L, 120L, 0L];
+    private static readonly object?[] OldFpsList0 = [null, 30L, 60L, 120L, 0L];
     private static readonly object?[] OldIntro = [null, "normal", "fast", "skip"];
     private static readonly object?[] OldPrompts = [null, "auto", "xbox", "playstation"];
     private static readonly object?[] OldAntiAliasing = [null, "msaa", "off"];
     private static readonly object?[] OldGraphicsApi = [null, "d3d12", "vulkan"];
-    private static readonly object?[] OldHudRate = [(long)30, (long)60, (long)120, (long)0];
+    private static readonly object?[] OldHudRate = [30L, 60L, 120L, 0L];
 
     private const string HudRateKey = "welmelix_ui_hud_rate";
     public const string BackupName = "welmelix.toml.before-launcher-settings";

@@ -31,7 +31,7 @@ internal static partial class ShaderStamp
     /// <summary>
     /// Holds the stamp's path, write time and size together with the vendor read from it.
     /// </summary>
-    private static ((string Path, DateTime Date, long Size), uint)? lastAdapterVendor;
+    private static ((string Path, DateTime Date, long Size), uint)? cachedVendor;
 
     /// <summary>
     /// A setting by precedence: the command line, then the REX_* environment variable,
@@ -64,7 +64,7 @@ internal static partial class ShaderStamp
         string? prefer = Setting("welmelix_prefer_dedicated_gpu", arguments, toml);
         // An unset or unparseable value counts as true, so only an explicit "false" turns the
         // preference off. For example, "yes" still prefers the dedicated card.
-        bool preferDefined = !bool.TryParse(prefer, out bool choose) || choose;
+        bool preferDedicated = !bool.TryParse(prefer, out bool choose) || choose;
         string? executable = null;
         try
         {
@@ -75,7 +75,7 @@ internal static partial class ShaderStamp
         {
             // not a path: the executable stays unset
         }
-        return new(adapter, preferDefined, executable);
+        return new(adapter, preferDedicated, executable);
     }
 
     // A path setting from the command line or the REX_* variable: the empty string means
@@ -120,10 +120,10 @@ internal static partial class ShaderStamp
     // The stamps may be written while they are read, so the file is opened shared.
     private static string ReadShared(string path)
     {
-        using FileStream share = new(path, FileMode.Open, FileAccess.Read,
+        using FileStream stream = new(path, FileMode.Open, FileAccess.Read,
             FileShare.ReadWrite | FileShare.Delete);
-        using StreamReader text = new(share);
-        return text.ReadToEnd();
+        using StreamReader reader = new(stream);
+        return reader.ReadToEnd();
     }
 
     private static string? JsonText(JsonElement parent, string name) =>
@@ -175,23 +175,23 @@ internal static partial class ShaderStamp
         {
             string path = Path.Combine(CacheRoot(arguments,
                 workingDirectory), "shaders", "local", $"{Title}.stamp.json");
-            FileInfo x = new(path);
-            if (!x.Exists) return 0;
-            (string Path, DateTime Date, long Size) tag = (path, x.LastWriteTimeUtc, x.Length);
+            FileInfo stampFile = new(path);
+            if (!stampFile.Exists) return 0;
+            (string Path, DateTime Date, long Size) tag = (path, stampFile.LastWriteTimeUtc, stampFile.Length);
             // The cached vendor is reused only while the path, last write time and length are all
             // unchanged. Any rewrite of the stamp forces a fresh read.
-            if (lastAdapterVendor is { } hit && hit.Item1.Path == tag.Path
+            if (cachedVendor is { } hit && hit.Item1.Path == tag.Path
                 && hit.Item1.Date == tag.Date && hit.Item1.Size == tag.Size)
                 return hit.Item2;
             uint vendor = 0;
-            using JsonDocument o = JsonDocument.Parse(ReadShared(path));
-            if (o.RootElement.TryGetProperty("storage", out JsonElement s) && s.ValueKind == JsonValueKind.Object
-                && s.TryGetProperty("adapter", out JsonElement a) && a.ValueKind == JsonValueKind.Object
-                && a.TryGetProperty("vendor", out JsonElement d) && d.ValueKind == JsonValueKind.Number)
-                vendor = d.GetUInt32();
+            using JsonDocument document = JsonDocument.Parse(ReadShared(path));
+            if (document.RootElement.TryGetProperty("storage", out JsonElement storage) && storage.ValueKind == JsonValueKind.Object
+                && storage.TryGetProperty("adapter", out JsonElement adapter) && adapter.ValueKind == JsonValueKind.Object
+                && adapter.TryGetProperty("vendor", out JsonElement vendorElement) && vendorElement.ValueKind == JsonValueKind.Number)
+                vendor = vendorElement.GetUInt32();
             // A stamp without a vendor is cached as 0 too, so it is not parsed again until the
             // file changes.
-            lastAdapterVendor = (tag, vendor);
+            cachedVendor = (tag, vendor);
             return vendor;
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException or ArgumentException
@@ -210,7 +210,7 @@ internal static partial class ShaderStamp
         string pack = PackFile(repo, arguments, toml, workingDirectory);
         // Without a pack file there is nothing to install, so no work is reported even when the
         // stamp is missing.
-        if (!File.Exists(pack)) return null; // nothing to install
+        if (!File.Exists(pack)) return null;
         string? want = PackHash(pack);
         // A caller that already knows this pack matches the installed storage skips every later
         // check. When the hash can't be computed, this never matches.
@@ -220,10 +220,10 @@ internal static partial class ShaderStamp
         string share = Path.Combine(root, "shaders", "shareable");
         // An import marker still in a merging or rebuilding phase means the last pass ended
         // before the import finished.
-        string markers = Path.Combine(local, Title + ".import");
-        if (File.Exists(markers))
+        string markerFile = Path.Combine(local, Title + ".import");
+        if (File.Exists(markerFile))
         {
-            string marker = ReadShared(markers);
+            string marker = ReadShared(markerFile);
             // Lines are trimmed so that CRLF endings and stray spaces still match the phase names.
             // Any other phase counts as finished.
             if (marker.Split('\n').Any(l => l.Trim() is "phase merged" or "phase rebuild"))
@@ -233,33 +233,33 @@ internal static partial class ShaderStamp
         // A missing stamp is checked only after the import marker, so an interrupted import is
         // reported first.
         if (!File.Exists(stamp)) return "shaders haven't been prepared yet";
-        using JsonDocument o = JsonDocument.Parse(ReadShared(stamp));
-        var n = o.RootElement;
-        string? recorded = JsonText(n, "pack");
+        using JsonDocument document = JsonDocument.Parse(ReadShared(stamp));
+        var stampRoot = document.RootElement;
+        string? recorded = JsonText(stampRoot, "pack");
         // A changed pack counts when automatic pack handling is on, or when the stamp
         // recorded the pack import as "on".
         bool auto = !bool.TryParse(Setting("welmelix_shader_pack_auto", arguments, toml), out bool preferAuto) || preferAuto;
         // A null hash means the pack can't be compared, so the pack check is skipped and the
         // remaining checks still run.
-        if (want is not null && recorded != want && (auto || JsonText(n, "pack_import") == "on"))
+        if (want is not null && recorded != want && (auto || JsonText(stampRoot, "pack_import") == "on"))
             return "the shader pack changed";
-        if (n.TryGetProperty("files", out JsonElement f) && f.ValueKind == JsonValueKind.Object)
-            foreach (var x in f.EnumerateObject())
-                if (Array.Exists(StorageFiles, (t) => t == x.Name))
+        if (stampRoot.TryGetProperty("files", out JsonElement files) && files.ValueKind == JsonValueKind.Object)
+            foreach (var entry in files.EnumerateObject())
+                if (Array.Exists(StorageFiles, (t) => t == entry.Name))
                 {
-                    FileInfo i = new(Path.Combine(share, $"{Title}.{x.Name}"));
+                    FileInfo file = new(Path.Combine(share, $"{Title}.{entry.Name}"));
                     // A listed file without a "size" throws KeyNotFoundException here, and Check
                     // reports that as an unreadable record.
-                    long was = x.Value.GetProperty("size").GetInt64();
-                    if (!i.Exists) return "the shader cache was deleted";
+                    long recordedSize = entry.Value.GetProperty("size").GetInt64();
+                    if (!file.Exists) return "the shader cache was deleted";
                     // A file that grew since the stamp is still valid. Only a shorter one counts
                     // as reset, e.g. recorded 4096 bytes and now 0 bytes.
-                    if (i.Length < was) return "the shader cache was reset";
+                    if (file.Length < recordedSize) return "the shader cache was reset";
                 }
         // A stamp without a storage object has nothing to compare for the api, resolution or
         // adapter, so it is treated as matching.
-        if (!n.TryGetProperty("storage", out JsonElement s) || s.ValueKind != JsonValueKind.Object) return null;
-        if (n.TryGetProperty("settings", out JsonElement recordedSettings) && recordedSettings.ValueKind == JsonValueKind.Object)
+        if (!stampRoot.TryGetProperty("storage", out JsonElement s) || s.ValueKind != JsonValueKind.Object) return null;
+        if (stampRoot.TryGetProperty("settings", out JsonElement recordedSettings) && recordedSettings.ValueKind == JsonValueKind.Object)
         {
             // An unset backend on either side counts as "any", and case and surrounding spaces are
             // ignored.
@@ -270,21 +270,21 @@ internal static partial class ShaderStamp
             if (mode != recordedMode && !reverified) return "the graphics API changed";
             // With "any" on both sides, the api the automatic choice would pick now must be
             // the one recorded.
-            if (mode == "any" && recordedMode == "any" && JsonText(s, "api")?.ToLowerInvariant() is { } was)
+            if (mode == "any" && recordedMode == "any" && JsonText(s, "api")?.ToLowerInvariant() is { } recordedApi)
             {
                 string? automatic = DisplayDrivers.AutomaticApi(GpuOptionsFor(arguments, toml, workingDirectory));
                 // When no automatic choice can be made now, the recorded api is kept rather than
                 // reported as changed.
-                if (automatic is not null && automatic != was)
+                if (automatic is not null && automatic != recordedApi)
                     return "the graphics API changed";
             }
             // An unset scale on either side counts as "1".
             string scale = (Setting("resolution_scale", arguments, toml) ?? "1").Trim();
-            string was2 = (JsonText(recordedSettings, "resolution_scale") ?? "1").Trim();
+            string recordedScale = (JsonText(recordedSettings, "resolution_scale") ?? "1").Trim();
             // Compared as integers when both parse, otherwise as text.
             bool sameScale = int.TryParse(scale, NumberStyles.Integer, CultureInfo.InvariantCulture, out int w)
-                && int.TryParse(was2, NumberStyles.Integer, CultureInfo.InvariantCulture, out int r)
-                ? w == r : scale == was2;
+                && int.TryParse(recordedScale, NumberStyles.Integer, CultureInfo.InvariantCulture, out int r)
+                ? w == r : scale == recordedScale;
             if (!sameScale) return "the resolution changed";
         }
         if (s.TryGetProperty("adapter", out JsonElement adapter) && adapter.TryGetProperty("vendor", out JsonElement vendor)
@@ -298,7 +298,7 @@ internal static partial class ShaderStamp
             {
                 DisplayDrivers.Adapter? match = present.FirstOrDefault(a => a.Vendor == v && a.Device == d);
                 if (match is null) return "the graphics card changed";
-                if (n.TryGetProperty("display_drivers", out JsonElement drivers) && drivers.ValueKind == JsonValueKind.Array &&
+                if (stampRoot.TryGetProperty("display_drivers", out JsonElement drivers) && drivers.ValueKind == JsonValueKind.Array &&
                     drivers.EnumerateArray().FirstOrDefault(e => e.GetProperty("vendor").GetUInt32() == v
                         && e.GetProperty("device").GetUInt32() == d) is { ValueKind: JsonValueKind.Object } recordedDriver
                     && recordedDriver.GetProperty("driver").GetString() != match.Driver)
