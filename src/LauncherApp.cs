@@ -332,7 +332,7 @@ sealed class LauncherApp : Component
       // The install record is read only when the repo status has no release tag of its own. Its
       // tag is added only when it is non-empty.
       if (installed && head != null && status?.ReleaseTag == null
-        && Setup.InstallRecord.Load(Path.Combine(Paths.InstallRoot, "install.json"))?.ReleaseTag is { Length: > 0 } recordTag)
+        && Setup.InstallRecord.Load(Path.Combine(Paths.InstallRoot, Setup.InstallLayout.RecordName))?.ReleaseTag is { Length: > 0 } recordTag)
         subtitle += "  ·  " + recordTag;
       {
         // The status text appears only when nothing else explains the state: no check running, no

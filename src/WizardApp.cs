@@ -40,7 +40,7 @@ internal sealed class WizardApp : Component
         var record = UseMemo(() =>
         {
             var folder = Paths.InstallRoot;
-            return folder is null ? null : InstallRecord.Load(Path.Combine(folder, "install.json"));
+            return folder is null ? null : InstallRecord.Load(Path.Combine(folder, InstallLayout.RecordName));
         });
 
         var (page, setPage) = UseState(WizardPage.Welcome);
@@ -52,9 +52,9 @@ internal sealed class WizardApp : Component
         var (release, setRelease) = UseState<ReleaseInfo?>(null);
         var (releaseSource, setReleaseSource) = UseState<ReleaseSource?>(null);
         var (releaseError, setReleaseError) = UseState<string?>(null);
-        const string Offline = "Looking up the latest release…";
+        const string LookingUp = "Looking up the latest release…";
         var (releaseDetail, setReleaseDetail) = UseState<string?>(null);
-        var (releaseProgress, setReleaseProgress) = UseState(Offline);
+        var (releaseProgress, setReleaseProgress) = UseState(LookingUp);
 
         // A folder of downloaded files, for when this PC's web browser can reach GitHub but this setup's
         // downloader can't.
@@ -330,7 +330,7 @@ internal sealed class WizardApp : Component
             setReleaseError(null);
             setReleaseDetail(null);
             setRelease(null);
-            setReleaseProgress(downloads is null ? Offline : "Reading the folder…");
+            setReleaseProgress(downloads is null ? LookingUp : "Reading the folder…");
 
             try
             {
@@ -401,10 +401,10 @@ internal sealed class WizardApp : Component
                     }
                     else
                     {
-                        // The inspection may leave an open handle in keep; only the result is
+                        // The inspection may leave an open handle in source; only the result is
                         // wanted here, so it is disposed at once.
-                        result = GameChecker.Inspect(path, fingerprint, out var keep);
-                        keep?.Dispose();
+                        result = GameChecker.Inspect(path, fingerprint, out var source);
+                        source?.Dispose();
                     }
                 }
                 catch (Exception ex)
@@ -994,7 +994,6 @@ internal sealed class WizardApp : Component
         {
             var engine = engineRef.Current;
             var steps = engine?.Steps ?? [];
-            var header = Factories.Title("Setting up");
             string lead = runState switch
             {
                 RunState.Running => "This takes a few minutes. You can use the PC meanwhile.",
@@ -1004,7 +1003,7 @@ internal sealed class WizardApp : Component
             };
 
             return Factories.VStack(12,
-                Factories.VStack(2, header, Factories.TextBlock(lead).Foreground(Theme.SecondaryText)),
+                Factories.VStack(2, Factories.Title("Setting up"), Factories.TextBlock(lead).Foreground(Theme.SecondaryText)),
 
                 runState == RunState.Failed && engine?.Failure is not null
                     ? Note("Something went wrong", engine.Failure, InfoBarSeverity.Error)
@@ -1089,9 +1088,6 @@ internal sealed class WizardApp : Component
                         if (runState == RunState.Failed)
                         {
                             buttons.Add(Factories.Button("Copy the log", CopyLog));
-                        }
-                        if (runState == RunState.Failed)
-                        {
                             buttons.Add(Factories.Button("Report it on GitHub", () => OpenPath("https://git.example/recomp-maintainer/welmelix-recomp/issues")));
                         }
                         // Back goes to the check page when a game was checked, and to the welcome
