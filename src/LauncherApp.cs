@@ -100,10 +100,10 @@ sealed class LauncherApp : Component
     var prepDeclinedRef = UseRef(false);
 
     // The process scan runs only at mount. After that the 2 s poll below keeps the state current.
-    var gameRunning0 = UseMemo(GameIsRunning); // once: a process scan
-    var (gameRunning, setGameRunning) = UseState(gameRunning0, persist: true);
+    var gameRunningAtMount = UseMemo(GameIsRunning);
+    var (gameRunning, setGameRunning) = UseState(gameRunningAtMount, persist: true);
     // The last known process state, for the background poll.
-    var runningRef = UseRef(gameRunning0); runningRef.Current = gameRunning;
+    var runningRef = UseRef(gameRunningAtMount); runningRef.Current = gameRunning;
 
     // Auto-play's countdown, in seconds; the game starts at 0.
     var (countdown, setCountdown) = UseState<int?>(null);
@@ -338,20 +338,19 @@ sealed class LauncherApp : Component
         // The status text appears only when nothing else explains the state: no check running, no
         // error, no build running, failed, stopped or just finished. When the game is current, the
         // text is "up to date", or "couldn't check for updates" if the fetch failed.
-        var task = checking ? "checking for updates…"
+        var statusText = checking ? "checking for updates…"
           : error == null && !busy && status != null && !failed && build?.StopRequested != true && buildResult != 0
             ? (!status.UpdateAvailable && status is { GameBuilt: true, BuildCurrent: true }
               ? (status.FetchError == null ? "up to date" : "couldn't check for updates")
               : null)
             : null;
-        if (task != null) subtitle += "  ·  " + task;
+        if (statusText != null) subtitle += "  ·  " + statusText;
       }
       var upstreamAhead = status?.UpstreamAhead;
       // null and 0 both mean there is nothing upstream to report, so they share the plain label.
       var upstreamLabel = upstreamAhead switch
       {
-        null => "Upstream welmelix-recomp on GitHub",
-        0 => "Upstream welmelix-recomp on GitHub",
+        null or 0 => "Upstream welmelix-recomp on GitHub",
         1 => "Upstream welmelix-recomp on GitHub (1 commit not in your fork)",
         _ => "Upstream welmelix-recomp on GitHub (" + upstreamAhead + " commits not in your fork)",
       };
@@ -488,9 +487,9 @@ sealed class LauncherApp : Component
 
     // The player name, in the game's own screens.
     Element PlayerNameRow() => Factories.VStack(4,
-      InfoLabel("Player name", "The name the game shows for you (the profile's gamertag): up to 15 letters, digits and spaces, without accents. Empty is \"User\", as before this setting. Takes effect the next time the game starts. Your save and achievements stay as they are whatever the name: they belong to the profile, not to its name. A name the game can't take is ignored and the game says \"User\"."),
-      Factories.TextBox(nameDraft ?? PlayerName.In(gameSettings), s => EditPlayerName(s), "User")
-        .MaxLength(15).AutomationName("Player name")
+      InfoLabel("Player name", PlayerName.Info),
+      Factories.TextBox(nameDraft ?? PlayerName.In(gameSettings), EditPlayerName, PlayerName.Default)
+        .MaxLength(PlayerName.MaxLength).AutomationName("Player name")
         .HAlign(HorizontalAlignment.Stretch).IsEnabled(!gameRunning));
 
     Element LevelRow(LevelSetting level)
@@ -499,7 +498,6 @@ sealed class LauncherApp : Component
       // A value of 0 or below in the file means auto.
       var auto = file <= 0;
       var autoValue = AutoValue(level);
-      // the partner's resolved value: measured when it's auto too
       var partnerLevel = GameSettings.HdrLevels.First(l => l.Key == level.Partner);
       var partnerFile = partnerLevel.Value(gameSettings);
       // The partner's value as it would be used: its file value, or its auto value when it is auto
@@ -666,7 +664,7 @@ sealed class LauncherApp : Component
           ? Setup.LauncherUpdate.Way.ReleasePage : Setup.LauncherUpdate.WayFor(release);
         // Whole megabytes, at least 1: 400,000 bytes reads as "about 1 MB".
         var size = release.Installer is { } asset ? $"about {Math.Max(1, asset.Size / 1_000_000)} MB" : "";
-        var (text, action) = way switch
+        var (text, buttonText) = way switch
         {
           Setup.LauncherUpdate.Way.InPlace => ("The game doesn't need it to play. Updating downloads it (" + size + "), replaces the launcher's program and opens the new one. Your install and settings stay as they are.", "Update the launcher"),
           Setup.LauncherUpdate.Way.Move => ("This launcher was not put here by the setup, so it can't replace itself. Updating installs the new launcher in its own folder (" + size + ", with a shortcut) and opens it on the same install; you can delete this folder afterwards. Your install and settings stay as they are.", "Move to the new launcher"),
@@ -678,7 +676,7 @@ sealed class LauncherApp : Component
           {
             IsOpen = true,
             IsClosable = false,
-            ActionButtonContent = action,
+            ActionButtonContent = buttonText,
             OnActionButtonClick = way == Setup.LauncherUpdate.Way.ReleasePage ? (Action)(() => OpenInShell(Setup.LauncherUpdate.ReleasePage(release)))
                 : way == Setup.LauncherUpdate.Way.OtherInstalled ? (Action)(() => OpenInShell(Setup.LauncherUpdate.SetupFolder))
                 : () => ApplyLauncherUpdate(release, status.Target!.Source!, way),
@@ -933,7 +931,7 @@ sealed class LauncherApp : Component
       Factories.ScrollViewer(
           Factories.TextBlock(logText).FontFamily(Mono).FontSize(12).IsTextSelectionEnabled(true).TextWrapping(TextWrapping.Wrap))
         .ViewChanged(e =>
-        { // follows the end only while the view is near it
+        {
           // Follow mode is decided only when scrolling settles: within 32 px of the end turns it
           // on, anywhere else turns it off.
           if (!e.IsIntermediate && logScroller.Current is { } scroller)
@@ -968,7 +966,7 @@ sealed class LauncherApp : Component
         buttons.Add(Factories.Button("Stop", StopPreparation)
           .AutomationName("Stop preparing shaders")
           .ToolTip("End the shader preparation and don't start the game"));
-        buttons.Add(Factories.Button(Factories.HStack(8, Factories.Icon(Symbol.Play), Factories.TextBlock("Play now")), () => PlayNow())
+        buttons.Add(Factories.Button(Factories.HStack(8, Factories.Icon(Symbol.Play), Factories.TextBlock("Play now")), PlayNow)
           .AccentButton()
           .AutomationName("Play now")
           .ToolTip("End the shader preparation and start the game now. The game adds the shader pack by itself when it starts.")
@@ -978,7 +976,7 @@ sealed class LauncherApp : Component
           .Margin(0, 16, 0, 0);
       }
 
-      var play = Factories.Button(Factories.HStack(8, Factories.Icon(Symbol.Play), Factories.TextBlock(gameRunning ? "Running" : "Play")), () => PlayGame())
+      var play = Factories.Button(Factories.HStack(8, Factories.Icon(Symbol.Play), Factories.TextBlock(gameRunning ? "Running" : "Play")), PlayGame)
         .AutomationName("Play");
       // Play gets the accent only when no other main action is shown.
       if (buttons.Count == 0 && !busy) play = play.AccentButton();
@@ -1041,7 +1039,7 @@ sealed class LauncherApp : Component
       try
       {
         var run = new ShaderPrepRun(Paths.GameExe, GameOptions.Arguments(settingsRef.Current), setPrepProgress, Paths.LogsDir, reason, manual);
-        var pack = ShaderStamp.PackHash(packFile);
+        var packHash = ShaderStamp.PackHash(packFile);
         prepRef.Current = run;
         // Set before setPrep and before the continuation is attached, so a run that ends at once
         // still sees whether Play is waiting on it.
@@ -1054,8 +1052,8 @@ sealed class LauncherApp : Component
           // a pack that fails for good isn't offered again before Play
           if (!run.StopRequested && result == 0)
             updateSettings(s => s.ShaderPrepSkipPack != null ? s with { ShaderPrepSkipPack = null } : s);
-          else if (!run.StopRequested && !ShaderPrepRun.IsTransient(result) && pack != null)
-            updateSettings(s => s with { ShaderPrepSkipPack = pack });
+          else if (!run.StopRequested && !ShaderPrepRun.IsTransient(result) && packHash != null)
+            updateSettings(s => s with { ShaderPrepSkipPack = packHash });
           setPrepResult(result);
         }, TaskScheduler.Default);
         return true;
@@ -1135,17 +1133,17 @@ sealed class LauncherApp : Component
     void EditPlayerName(string typed)
     {
       var cleaned = PlayerName.Clean(typed);
-      var valid = PlayerName.ForFile(cleaned);
+      var nameForFile = PlayerName.ForFile(cleaned);
       var current = PlayerName.In(gameSettings);
       // Checked before the draft is stored, so nothing typed while the game runs is kept.
       if (GameIsRunning()) { setGameRunning(true); return; }
       setNameDraft(cleaned);
       // An empty name in the file equals null, so emptying an already empty name writes nothing.
-      if (valid == (current.Length == 0 ? null : current)) return; // nothing to save
-      if (valid != null) { SetGameSetting("user_name", valid); return; }
+      if (nameForFile == (current.Length == 0 ? null : current)) return; // nothing to save
+      if (nameForFile != null) { SetGameSetting(PlayerName.Key, nameForFile); return; }
       try
       {
-        GameSettingsFile.Remove(GameSettingsPath, new[] { "user_name" });
+        GameSettingsFile.Remove(GameSettingsPath, new[] { PlayerName.Key });
         setGameSettings(ReadGameSettings());
         if (!settingsRef.Current.SettingsInGameFile) updateSettings(SettingsMigration.Retire);
       }

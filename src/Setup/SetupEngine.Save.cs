@@ -36,11 +36,11 @@ sealed partial class SetupEngine
     }
 
     /// <summary>The steps are to be made again: they leave the record.</summary>
-    void UnmarkDone(params string[] steps)
+    void UnmarkDone(params string[] stepNames)
     {
         lock (gate)
         {
-            record = record with { StepsDone = record.StepsDone.Except(steps).ToList() };
+            record = record with { StepsDone = record.StepsDone.Except(stepNames).ToList() };
         }
 
         Save();

@@ -28,7 +28,6 @@ sealed partial class SetupEngine
     readonly object saveGate = new();
     readonly Dictionary<StepId, StepStatus> steps;
     readonly Dictionary<StepId, List<string>> logs = Titles.ToDictionary(t => t.Id, _ => new List<string>());
-    readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
     readonly Dictionary<StepId, System.Diagnostics.Stopwatch> stepClocks = [];
     StreamWriter? logFile;
     BuildRun? build;
@@ -647,11 +646,11 @@ sealed partial class SetupEngine
         var layout = ctx.Layout;
         var release = ctx.Release;
 
-        var all = ReleaseInfo.RequiredTools.Select(name => (name, release.Tools[name])).ToList();
+        var all = ReleaseInfo.RequiredTools.Select(name => (name, tool: release.Tools[name])).ToList();
         var bundle = release.SdkBundle;
         bundleZip = Path.Combine(layout.Downloads, bundle.Asset);
 
-        var total = all.Sum(t => t.Item2.Size) + bundle.Size;
+        var total = all.Sum(t => t.tool.Size) + bundle.Size;
         var received = new long[all.Count + 1];
         void Show()
         {
@@ -660,12 +659,12 @@ sealed partial class SetupEngine
                 $"{GameChecker.FormatSize(sum)} of {GameChecker.FormatSize(total)}");
         }
 
-        var unpackedAlready = all.Select(t => ToolInstaller.IsInstalled(layout.Tools, t.name, t.Item2.Sha256)).ToArray();
+        var unpackedAlready = all.Select(t => ToolInstaller.IsInstalled(layout.Tools, t.name, t.tool.Sha256)).ToArray();
         for (var i = 0; i < all.Count; i++)
         {
             if (unpackedAlready[i])
             {
-                received[i] = all[i].Item2.Size;
+                received[i] = all[i].tool.Size;
                 Log(StepId.Tools, all[i].name + ": already unpacked");
             }
         }
@@ -691,18 +690,16 @@ sealed partial class SetupEngine
         await Task.WhenAll(fetches);
 
         Progress(StepId.Tools, 1, "Unpacking…");
-        var done = 0;
         for (var i = 0; i < all.Count; i++)
         {
             var (name, tool) = all[i];
-            if (unpackedAlready[i]) { done++; continue; }
+            if (unpackedAlready[i]) continue;
 
             var file = Path.Combine(layout.Downloads, Path.GetFileName(new Uri(tool.Url).AbsolutePath));
             CheckDepth(file, layout.Tools);
             await ToolInstaller.InstallAsync(layout.Tools, name, tool.Version, file, tool.Sha256,
                 line => Log(StepId.Tools, line),
                 new Progress<(int Done, int Total)>(p => Progress(StepId.Tools, null, $"Unpacking {name}…")), ct);
-            done++;
         }
 
         // A zip whose longest entry cannot fit where it is going is reported up front.
@@ -718,7 +715,7 @@ sealed partial class SetupEngine
         MarkDone(StepId.Tools.ToString());
     }
 
-    /// <summary>Whether an archive's longest entry still fits under Windows' path limit once unpacked into <paramref name="where"/>.</summary>
+    /// <summary>Throws when an archive's longest entry would not fit under Windows' path limit once unpacked into <paramref name="where"/>.</summary>
     void CheckDepth(string zipFile, string where)
     {
         int deepest;
@@ -732,7 +729,7 @@ sealed partial class SetupEngine
         if (needed > 259)
         {
             throw new SetupException(
-                $"The folder {ctx.Layout.Root} is too deep for the files in {Path.GetFileName(zipFile)} ({needed} characters needed, Windows' programs stop at {259}). Choose a shorter folder, for example C:\\WELMELIX.",
+                $"The folder {ctx.Layout.Root} is too deep for the files in {Path.GetFileName(zipFile)} ({needed} characters needed, Windows' programs stop at 259). Choose a shorter folder, for example C:\\WELMELIX.",
                 $"{zipFile}: longest entry {deepest}");
         }
     }
@@ -890,7 +887,7 @@ sealed partial class SetupEngine
 
     IEnumerable<(string Path, string Rel)> SettingsFiles()
     {
-        yield return (Path.Combine(ctx.Layout.BuildDir, "welmelix.toml"), "welmelix.toml");
+        yield return (GameSettingsFile.PathIn(ctx.Layout.BuildDir), "welmelix.toml");
         yield return (Path.Combine(ctx.Layout.LauncherDir, "settings.json"), "settings.json");
     }
 
@@ -1084,7 +1081,7 @@ sealed partial class SetupEngine
             RemoveGameDataRoot();
         }
 
-        if (!File.Exists(Path.Combine(layout.Repo, "shaderpack", "545407F8.shaderpack")) || !File.Exists(layout.GameExe))
+        if (!File.Exists(ShaderPrepRun.PackFile(layout.Repo)) || !File.Exists(layout.GameExe))
         {
             Set(StepId.Shaders, s => s with { State = StepState.Skipped, Text = "This version has no shader pack" }, true);
             return;
